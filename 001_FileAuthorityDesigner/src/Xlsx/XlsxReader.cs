@@ -19,7 +19,7 @@ public static class XlsxReader
 	/// Process-wide total of row elements seen by every read, including rows not kept in the model.
 	/// It is read atomically because sheets may be read on several threads.
 	/// </summary>
-	public static long RowsRead { get => Interlocked.Read(in s_lRowsRead); }
+	public static long RowsRead { get => Interlocked.Read(ref s_lRowsRead); }
 
 	// 開く
 	public static XWorkbook Read(string strPath)
@@ -83,7 +83,7 @@ public static class XlsxReader
 							// A target starting with '/' is package-absolute; otherwise it is
 							// relative to xl/. For example, "worksheets/sheet1.xml" becomes
 							// "xl/worksheets/sheet1.xml".
-							string strPath = strSheetPath.StartsWith('/') ? strSheetPath.Substring(1) : $"xl/{strSheetPath}";
+							string strPath = strSheetPath.StartsWith("/") ? strSheetPath.Substring(1) : $"xl/{strSheetPath}";
 							ZipArchiveEntry? sheet = zip.GetEntry(strPath);
 							// The sheet is added even when its part is absent, so names still
 							// appear in workbook order. A sheet whose id has no relationship is
