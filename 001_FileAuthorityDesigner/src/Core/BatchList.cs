@@ -97,7 +97,7 @@ namespace FileAuthorityDesigner.Core
 				// Every editing type other than Add counts as a removal.
 				foreach (EditingAccessRule rule in node.AccessRules)
 				{
-					if (rule.EditingType == EditingType.Add)
+					if (rule.EditingType == EditingAccessRule.EditingTypeEnum.Add)
 					{
 						item.Added++;
 					}
