@@ -18,7 +18,7 @@ namespace FileAuthorityDesigner.Core
             {
                 return RunKeyAction.None;
             }
-            return IsBusy ? RunKeyAction.Cancel : RunKeyAction.Close;
+            return IsBusy ? RunKeyAction.RequestCancel : RunKeyAction.Close;
         }
 
         /// <summary>

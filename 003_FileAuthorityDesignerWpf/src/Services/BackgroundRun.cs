@@ -105,7 +105,7 @@ namespace FileAuthorityDesigner.Wpf.Services
                 return;
 
             foreach (var b in m_heldButtons)
-                b.IsCancel = Core.RunKeyRule.CancelButtonMayClose(isRunning: false);
+                b.IsCancel = Core.RunKeyRule.CancelButtonMayClose(IsBusy: false);
             m_heldButtons = null;
         }
         Button[] m_heldButtons;

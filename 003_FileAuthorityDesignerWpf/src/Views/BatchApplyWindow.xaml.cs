@@ -283,9 +283,9 @@ namespace FileAuthorityDesigner.Wpf.Views
             {
                 return;
             }
-            // During Scan, or while Total is 0, the bar stays indeterminate. Done is clamped so
+            // While counting, or while Total is 0, the bar stays indeterminate. Done is clamped so
             // Value never exceeds Maximum.
-            if (p.Total > 0 && p.Stage != FadStage.Scan)
+            if (p.Total > 0 && p.Stage != FadStage.Counting)
             {
                 RunProgress.IsIndeterminate = false;
                 RunProgress.Maximum = p.Total;

@@ -168,7 +168,7 @@ public partial class ExcelApplyWindow : Window
             {
                 // Ambiguous items are skipped even if their flag is set, matching what the grid
                 // shows.
-                if (item.IsSelected && item.Kind != ApplyKind.Ambiguous)
+                if (item.IsSelected && item.Kind != ApplyKind.Error)
                 {
                     n++;
                 }
@@ -212,16 +212,16 @@ public partial class ExcelApplyWindow : Window
             m_changed = changed;
             // CanSelect is fixed when the row is built. ShowRows rebuilds every row to change the
             // lock after an apply.
-            CanSelect = !IsLocked && item.Kind != ApplyKind.Ambiguous;
+            CanSelect = !IsLocked && item.Kind != ApplyKind.Error;
             Kind = ExcelApplyPlan.KindText(item);
             // These strings must match the DataTrigger values in the Kind column style ("Add",
             // "Remove", "Error"). Any other kind gets an empty tone and default colouring.
-            KindTone = item.Kind == ApplyKind.Add ? "Add" : item.Kind == ApplyKind.Remove ? "Remove" : item.Kind == ApplyKind.Ambiguous ? "Error" : "";
+            KindTone = item.Kind == ApplyKind.Add ? "Add" : item.Kind == ApplyKind.Remove ? "Remove" : item.Kind == ApplyKind.Error ? "Error" : "";
         }
         public bool IsSelected
         {
             // Ambiguous items always read as unchecked, whatever flag the item holds.
-            get => m_item.IsSelected && m_item.Kind != ApplyKind.Ambiguous;
+            get => m_item.IsSelected && m_item.Kind != ApplyKind.Error;
             set
             {
                 // Locked rows and unchanged values raise nothing. A real change notifies the grid
@@ -245,7 +245,7 @@ public partial class ExcelApplyWindow : Window
         public string Result
         {
             // Ambiguous items are expected to carry error text, which takes the place of a result.
-            get => m_item.Kind == ApplyKind.Ambiguous ? m_item.Error! : (m_item.Result ?? "");
+            get => m_item.Kind == ApplyKind.Error ? m_item.Error! : (m_item.Result ?? "");
         }
         public event PropertyChangedEventHandler? PropertyChanged;
     }

@@ -511,7 +511,7 @@ namespace FileAuthorityDesigner.Wpf.Views
                     // Time left needs a known total, at least 20 items done (SPEED_WINDOW_SECONDS
                     // × 4) and no cancel in progress.
                     if (p.Total >= 0 && p.Done >= SPEED_WINDOW_SECONDS * 4
-                        && p.Stage != FadStage.Cancelling)
+                        && !IsCanceling)
                     {
                         // Example: a total of 10,000 with 2,000 done at 400 per second gives 20
                         // seconds.
