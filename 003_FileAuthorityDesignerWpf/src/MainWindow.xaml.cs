@@ -25,6 +25,7 @@ using FileAuthorityDesigner.Lib;
 using FileAuthorityDesigner.Wpf.Services;
 using FileAuthorityDesigner.Wpf.ViewModels;
 using FileAuthorityDesigner.Wpf.Views;
+using static FileAuthorityDesigner.Wpf.Services.WindowHelpers;
 using Microsoft.Win32;
 
 namespace FileAuthorityDesigner.Wpf

@@ -189,4 +189,35 @@ internal static class WindowHelpers
             FADLog.Error("", error);
         }
     }
+
+    // The nearest element of type T at or above the given one, such as
+    // the row or cell a click came from. A text run has no visual parent,
+    // so its logical parent is followed. null when there is none.
+    public static T? FindParent<T>(DependencyObject? element) where T : DependencyObject
+    {
+        while (element != null && element is not T)
+        {
+            element = element is System.Windows.Media.Visual
+                ? System.Windows.Media.VisualTreeHelper.GetParent(element)
+                : LogicalTreeHelper.GetParent(element);
+        }
+        return element as T;
+    }
+
+    // The first element of type T below the given one, depth first: a
+    // part a control builds from its template, such as its ScrollViewer
+    // or items panel. null when there is none.
+    public static T? FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
+    {
+        for (int i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(parent); i++)
+        {
+            DependencyObject child = System.Windows.Media.VisualTreeHelper.GetChild(parent, i);
+            T? found = child as T ?? FindVisualChild<T>(child);
+            if (found != null)
+            {
+                return found;
+            }
+        }
+        return null;
+    }
 }

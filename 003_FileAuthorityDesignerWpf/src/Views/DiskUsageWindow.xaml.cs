@@ -9,6 +9,7 @@ using FileAuthorityDesigner.Core;
 using FileAuthorityDesigner.DiskUsage;
 using FileAuthorityDesigner.Lib;
 using FileAuthorityDesigner.Wpf.Services;
+using static FileAuthorityDesigner.Wpf.Services.WindowHelpers;
 using Microsoft.Win32;
 
 namespace FileAuthorityDesigner.Wpf.Views;
