@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
@@ -43,5 +44,33 @@ namespace FileAuthorityDesigner.Xlsx
                 ThemeColors[i + 1] = dark;
             }
         }
+
+        /// <summary>The colour a colour element of the styles part names: rgb, a theme colour
+        /// with its tint, or one of the eight basic indexed colours; null for an automatic or
+        /// unknown colour.</summary>
+        internal Color? Resolve(XElement color)
+        {
+            if (color == null) return null;
+            int nRgb;
+            string strRgb = (string)color.Attribute("rgb");
+            if (strRgb != null && int.TryParse(strRgb, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out nRgb))
+                return Color.FromArgb(255, Color.FromArgb(nRgb));
+            int? nTheme = (int?)color.Attribute("theme");
+            if (nTheme.HasValue && nTheme.Value < ThemeColors.Count)
+            {
+                // A negative tint darkens towards black, a positive one lightens towards white.
+                Color theme = ThemeColors[nTheme.Value];
+                double dTint = (double?)color.Attribute("tint") ?? 0;
+                Func<int, int> tint = n => (int)Math.Round(dTint < 0 ? n * (1 + dTint) : n + (255 - n) * dTint);
+                return Color.FromArgb(tint(theme.R), tint(theme.G), tint(theme.B));
+            }
+            int? nIndexed = (int?)color.Attribute("indexed");
+            if (nIndexed.HasValue && nIndexed.Value < 16)
+                return s_basic[nIndexed.Value % 8];
+            return null;
+        }
+
+        // indexed colours 0-7 (8-15 repeat them): black, white, red, green, blue, yellow, magenta, cyan
+        private static readonly Color[] s_basic = { Color.Black, Color.White, Color.Red, Color.Lime, Color.Blue, Color.Yellow, Color.Magenta, Color.Cyan };
     }
 }

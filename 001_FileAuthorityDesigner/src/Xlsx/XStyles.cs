@@ -304,5 +304,36 @@ namespace FileAuthorityDesigner.Xlsx
             m_numFmts.Add(nId, strCode);
             return nId;
         }
+
+        /// <summary>What XSheetView draws of style <paramref name="nStyle"/>: the facets an
+        /// XStyleChange sets, with the colours resolved through the theme; a facet the style
+        /// leaves unset is null.</summary>
+        public XStyleChange Facets(int nStyle, XColorResolver colors)
+        {
+            XElement xf = m_xfs[nStyle];
+            XElement font = m_fonts[Id(xf, "fontId")];
+            XElement fill = m_fills[Id(xf, "fillId")].Element(NS + "patternFill");
+            XElement bottom = m_borders[Id(xf, "borderId")].Element(NS + "bottom");
+            XElement alignment = xf.Element(NS + "alignment");
+            XElement underline = font.Element(NS + "u");
+            XElement size = font.Element(NS + "sz");
+            int nFormat = Id(xf, "numFmtId");
+            string strFormat;
+            if (!m_numFmts.TryGetValue(nFormat, out strFormat))
+                strFormat = s_builtIn.FirstOrDefault(pair => pair.Value == nFormat).Key;
+            return new XStyleChange
+            {
+                Bold = IsBold(nStyle),
+                Underline = underline != null && (string)underline.Attribute("val") != "none",
+                FontColor = colors.Resolve(font.Element(NS + "color")),
+                // Only a solid fill is drawn; its colour is the foreground of the pattern.
+                FillColor = fill != null && (string)fill.Attribute("patternType") == "solid" ? colors.Resolve(fill.Element(NS + "fgColor")) : null,
+                HorizontalAlignment = alignment == null ? null : (string)alignment.Attribute("horizontal"),
+                NumberFormat = strFormat,
+                BorderBottom = bottom == null ? null : (string)bottom.Attribute("style"),
+                BorderBottomColor = bottom == null ? null : colors.Resolve(bottom.Element(NS + "color")),
+                FontSize = size == null ? (double?)null : double.Parse((string)size.Attribute("val"), CultureInfo.InvariantCulture)
+            };
+        }
     }
 }
