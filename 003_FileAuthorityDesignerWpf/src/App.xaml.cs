@@ -172,7 +172,7 @@ namespace FileAuthorityDesigner.Wpf
 
             return strDocuments;
         }
-        private static void LoadConfig()
+        internal static void LoadConfig()
         {
             try
             {

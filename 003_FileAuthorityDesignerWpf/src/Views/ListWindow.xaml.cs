@@ -392,7 +392,7 @@ public partial class ListWindow : Window
 		return false;
 	}
 
-	private static string ProductVersion()
+	internal static string ProductVersion()
 	{
 		Assembly assembly = typeof(ListWindow).Assembly;
 		return assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
