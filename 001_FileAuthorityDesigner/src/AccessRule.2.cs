@@ -1243,15 +1243,15 @@ namespace FileAuthorityDesigner
 
 
             // 単純な境界
-            if (this.m_unFileSystemRights >= FileAuthorityDesigner.AccessRule.Mappings[(int)AccessRuleType.ReadAndExecute].nfileSystemRights)
+            if (this.m_unFileSystemRights >= FileAuthorityDesigner.AccessRule.Mappings[(int)AccessRuleType.GenericAll].nfileSystemRights)
             {
 
-                this.m_bFlg[(int)AccessRuleType.FullControl] = true;
+                this.m_bFlg[(int)AccessRuleType.Generic] = true;
 
-                if ((this.m_unFileSystemRights & FileAuthorityDesigner.AccessRule.Mappings[(int)AccessRuleType.ReadAndExecute].nfileSystemRights) == FileAuthorityDesigner.AccessRule.Mappings[(int)AccessRuleType.ReadAndExecute].nfileSystemRights) this.m_bFlg[(int)AccessRuleType.ReadAndExecute] = true;
-                if ((this.m_unFileSystemRights & FileAuthorityDesigner.AccessRule.Mappings[(int)AccessRuleType.Read].nfileSystemRights) == FileAuthorityDesigner.AccessRule.Mappings[(int)AccessRuleType.Read].nfileSystemRights) this.m_bFlg[(int)AccessRuleType.Read] = true;
-                if ((this.m_unFileSystemRights & FileAuthorityDesigner.AccessRule.Mappings[(int)AccessRuleType.Write].nfileSystemRights) == FileAuthorityDesigner.AccessRule.Mappings[(int)AccessRuleType.Write].nfileSystemRights) this.m_bFlg[(int)AccessRuleType.Write] = true;
-                if ((this.m_unFileSystemRights & FileAuthorityDesigner.AccessRule.Mappings[(int)AccessRuleType.Modify].nfileSystemRights) == FileAuthorityDesigner.AccessRule.Mappings[(int)AccessRuleType.Modify].nfileSystemRights) this.m_bFlg[(int)AccessRuleType.Modify] = true;
+                if ((this.m_unFileSystemRights & FileAuthorityDesigner.AccessRule.Mappings[(int)AccessRuleType.GenericAll].nfileSystemRights) == FileAuthorityDesigner.AccessRule.Mappings[(int)AccessRuleType.GenericAll].nfileSystemRights) this.m_bFlg[(int)AccessRuleType.GenericAll] = true;
+                if ((this.m_unFileSystemRights & FileAuthorityDesigner.AccessRule.Mappings[(int)AccessRuleType.GenericRead].nfileSystemRights) == FileAuthorityDesigner.AccessRule.Mappings[(int)AccessRuleType.GenericRead].nfileSystemRights) this.m_bFlg[(int)AccessRuleType.GenericRead] = true;
+                if ((this.m_unFileSystemRights & FileAuthorityDesigner.AccessRule.Mappings[(int)AccessRuleType.GenericWrite].nfileSystemRights) == FileAuthorityDesigner.AccessRule.Mappings[(int)AccessRuleType.GenericWrite].nfileSystemRights) this.m_bFlg[(int)AccessRuleType.GenericWrite] = true;
+                if ((this.m_unFileSystemRights & FileAuthorityDesigner.AccessRule.Mappings[(int)AccessRuleType.GenericExecute].nfileSystemRights) == FileAuthorityDesigner.AccessRule.Mappings[(int)AccessRuleType.GenericExecute].nfileSystemRights) this.m_bFlg[(int)AccessRuleType.GenericExecute] = true;
 
                 return;
             }

@@ -184,7 +184,7 @@ namespace FileAuthorityDesigner.Core
             FolderFileSize folderFileSize = new FolderFileSize(m_ThreadParamFAD.xsInfo.IDX_RowCount);
             // The root is written as a folder only if it exists as a directory. Its row is written
             // at level 1 with an empty parent.
-            ListOutputSub_SetCellValue("", m_ThreadParamFAD.strFullPath, 1, Directory.Exists(LongPath.GetFullPathFix(m_ThreadParamFAD.strFullPath)), folderFileSize);
+            ListOutputSub_SetCellValue("", m_ThreadParamFAD.strFullPath, 1, Directory.Exists(LongPath.GetFullPathFix(m_ThreadParamFAD.strFullPath, true)), folderFileSize);
             ListOutput_Sub_File(m_ThreadParamFAD.strFullPath, 1, folderFileSize);
             if (m_ThreadParamFAD.IscheckBoxOutputSize)
             {
@@ -424,7 +424,7 @@ namespace FileAuthorityDesigner.Core
             // rows, for error rows and for the lookahead test.
             nCurrentTreeLevel++;
 
-            m_strFullPah_Current = LongPath.GetFullPathFix(strFullPath);
+            m_strFullPah_Current = LongPath.GetFullPathFix(strFullPath, true);
             string strFolderFix = m_strFullPah_Current;
 
             // 先読み済みのフォルダ一覧を受け取る
@@ -489,7 +489,7 @@ namespace FileAuthorityDesigner.Core
                         // next few subfolders are started before the recursion needs them.
                         for (int i = nPrefetchTake; i < aDir.Length && i <= nPrefetchTake + FolderListPrefetcher.LOOKAHEAD; i++)
                         {
-                            m_folderListPrefetcher.Start(LongPath.GetFullPathFix(aDir[i]));
+                            m_folderListPrefetcher.Start(LongPath.GetFullPathFix(aDir[i], true));
                         }
                     }
                     AccessRulePrefetcher.Loaded loaded = TakePrefetched(prefetcher, nPrefetchTake);

@@ -502,7 +502,7 @@ public partial class ListWindow : Window
 		m_run.End();
 		ShowResult(result);
 		UpdateEnabled();
-		if (result.Status == AuthorityListStatus.Success)
+		if (result.Status == AuthorityListStatus.Completed)
 			SaveButton.Focus();
 		// Set when a close was requested during the run and deferred until the run ended.
 		if (m_run.CloseAfterCancel)
@@ -524,9 +524,9 @@ public partial class ListWindow : Window
 		string strStatus = p.Stage switch
 		{
 			AuthorityListStage.StartRun => M(10982),
-			AuthorityListStage.NameLookup => string.Format(M(10984), p.PendingAccounts.ToString("#,0", FADLanguages.DisplayCulture))
+			AuthorityListStage.Accounts => string.Format(M(10984), p.PendingAccounts.ToString("#,0", FADLanguages.DisplayCulture))
 				+ string.Format(M(10316), strElapsed, p.Visited.ToString("#,0", FADLanguages.DisplayCulture), p.Rows.ToString("#,0", FADLanguages.DisplayCulture)),
-			AuthorityListStage.Workbook => M(10985),
+			AuthorityListStage.Finishing => M(10985),
 			_ => WalkText(p, strElapsed),
 		};
 		if (p.IsCancelRequested)
@@ -543,7 +543,7 @@ public partial class ListWindow : Window
 		PathText.Text = p.CurrentPath;
 		PathText.ToolTip = string.IsNullOrEmpty(p.CurrentPath) ? null : p.CurrentPath;
 		// The bar is determinate only while walking with a known positive total.
-		if (p.Stage == AuthorityListStage.Walk && p.Total > 0)
+		if (p.Stage == AuthorityListStage.Walking && p.Total > 0)
 		{
 			RunProgress.IsIndeterminate = false;
 			RunProgress.Maximum = p.Total;
@@ -605,7 +605,7 @@ public partial class ListWindow : Window
 		string strExtra = CountsText(result.Omitted, result.Errors, result.Password);
 		switch (result.Status)
 		{
-			case AuthorityListStatus.Success:
+			case AuthorityListStatus.Completed:
 				m_result = result;
 				ListStatusText.Text = string.Format(M(10316), Elapsed(result.Elapsed), result.Visited.ToString("#,0", FADLanguages.DisplayCulture), result.Rows.ToString("#,0", FADLanguages.DisplayCulture)) + strExtra
 					       + Environment.NewLine + string.Format(M(10987), M(403), M(404))
