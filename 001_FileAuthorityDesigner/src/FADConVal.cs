@@ -1,5 +1,5 @@
 using FileAuthorityDesigner.Lib;
-using FileAuthorityDesigner.Sec;
+using FileAuthorityDesigner.Security;
 using MultiCommon;
 using System;
 using System.Collections.Generic;

@@ -190,10 +190,10 @@ namespace FileAuthorityDesigner.Lib
                 switch (m_DataType)
                 {
                     case DataType.WellKnown:
-                        // The text is the name of m_name.Type. IsUser and IsGroup compare this
-                        // text, so a user type must be named "User" and a group type must start
-                        // with "Group".
-                        Result = m_name.Type.ToString();
+                        // The text is m_name.ObjectClass, the kind of account. IsUser and IsGroup
+                        // compare this text, so a user type must be named "User" and a group type
+                        // must start with "Group".
+                        Result = m_name.ObjectClass;
                         break;
                     case DataType.AD:
                         if (null != m_searchResult)

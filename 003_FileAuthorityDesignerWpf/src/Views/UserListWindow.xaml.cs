@@ -367,7 +367,7 @@ namespace FileAuthorityDesigner.Wpf.Views
             settings.WellKnown = WellKnownCheck.IsChecked == true;
             // A ticked but disabled box counts as false. The box is enabled only for a domain
             // search while idle, so a local search never asks for computers.
-            settings.ContainComputer = ComputerCheck.IsChecked == true && ComputerCheck.IsEnabled;
+            settings.IsContainComputer = ComputerCheck.IsChecked == true && ComputerCheck.IsEnabled;
             settings.DisplayPath = PathCheck.IsChecked == true;
             settings.DisplayDetail = DetailCheck.IsChecked == true;
             settings.UserMatrix = MatrixCheck.IsChecked == true;
@@ -434,7 +434,7 @@ namespace FileAuthorityDesigner.Wpf.Views
             }
             ComputerCheck.IsEnabled = DomainRadio.IsChecked == true;
             // An Error status on the result is handled the same way as a thrown exception.
-            if (error == null && result != null && result.Status == UserListStatus.Error)
+            if (error == null && result != null && result.Status == UserListStatus.Failed)
             {
                 error = result.Error;
             }
@@ -455,7 +455,7 @@ namespace FileAuthorityDesigner.Wpf.Views
             m_result = result;
             // A cancelled run keeps its partial result. Rows are sorted only if the user agrees:
             // the run is sorted first, then m_rows with the same comparer.
-            if (result.Status == UserListStatus.CancelRequested)
+            if (result.Status == UserListStatus.Cancelled)
             {
                 UserListStatusText.Text = M(440) + "　" + M(1064) + " " + result.Found.ToString("#,0", FADLanguages.DisplayCulture);
                 UpdateButtons();
