@@ -1,5 +1,5 @@
 using FileAuthorityDesigner.Lib;
-using FileAuthorityDesigner.Security;
+using FileAuthorityDesigner.Sec;
 using MultiCommon;
 using System;
 using System.Collections.Generic;
