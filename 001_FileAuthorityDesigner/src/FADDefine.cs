@@ -1074,6 +1074,9 @@ namespace FileAuthorityDesigner
             Messages.SetMessage(11135, "The change list is empty. In batch mode (change list), the permissions you change are added to the list.", "変更リストは空です。バッチモード（変更リスト）で権限を変更すると、ここに追加されます。");
             Messages.SetMessage(11136, "A license key is already registered on this PC.", "この PC にはライセンスキーを登録済みです。");
             Messages.SetMessage(11137, "No license key is registered on this PC.", "この PC にはライセンスキーを登録していません。");
+            Messages.SetMessage(11206, "The license key was registered.", "ライセンスキーを登録しました。");
+            Messages.SetMessage(11207, "The license key was not registered.", "ライセンスキーは登録しませんでした。");
+            Messages.SetMessage(11208, "This license key has expired.", "このライセンスキーは期限が切れています。");
             Messages.SetMessage(11138, "Unregister the event log source", "イベントログの登録を解除");
             Messages.SetMessage(11139, "Unregisters the event log source FAD that points to FADEventMessage.dll in this FAD folder. Use this before you delete the FAD folder. (When FAD runs as administrator, it registers the source automatically.)", "この FAD のフォルダーの FADEventMessage.dll を指す、イベントログのソース FAD の登録を解除します。FAD のフォルダーを削除する前に使用してください（FAD を管理者として実行すると、自動で登録します）。");
             Messages.SetMessage(11140, "Run FAD as administrator to use this.", "FAD を管理者として実行すると使えます。");

@@ -83,7 +83,7 @@ namespace FileAuthorityDesigner.Wpf
 
             FileAuthorityDesigner.Wpf.Services.WindowTheme.RegisterForAllWindows();
 
-            LayoutSettings saved = FileAuthorityDesigner.Wpf.Services.LayoutSettings.Current;
+            var saved = FileAuthorityDesigner.Wpf.Services.LayoutSettings.Current;
 
             string strTheme = saved.Theme.Length > 0 ? saved.Theme : "system";
             // A saved path is used only if it is non-empty, not UNC (for example, "\\server\share"

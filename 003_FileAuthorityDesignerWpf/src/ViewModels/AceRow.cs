@@ -320,7 +320,7 @@ public sealed class AceRow
             m_nAccessIndex = RightsChoices.AccessIndexOf(rule.FileSystemRights),
             m_nAppliesToIndex = IsDirectory ? RightsChoices.AppliesToIndexOf(rule.InheritanceFlags, rule.PropagationFlags) : 0,
             AppliesToNames = IsDirectory ? RightsChoices.FolderAppliesToNames : RightsChoices.FileAppliesToNames,
-            Access      = RightsText.Access(rule.FileSystemRights, rule.InheritanceFlags),
+            Access      = Core.ExplorerView.AccessText(rule.FileSystemRights, rule.InheritanceFlags),
             // a file's column is a bare 該当なし
             AppliesTo   = IsDirectory ? RightsText.AppliesTo(rule.InheritanceFlags, rule.PropagationFlags)
                                       : Messages.Message(10962) // 該当なし

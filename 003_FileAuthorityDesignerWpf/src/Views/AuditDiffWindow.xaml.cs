@@ -187,7 +187,7 @@ public partial class AuditDiffWindow : Window
 			return;
 		}
 
-		string strElapsed = string.Format(M(10306), TimeText.Elapsed(watch.Elapsed));
+		string strElapsed = string.Format(M(10306), Core.RunTexts.Elapsed(watch.Elapsed));
 		if (error != null)
 		{
 			AuditDiffStatusText.Text = error.Message;

@@ -190,7 +190,7 @@ public partial class EffectiveAccessWindow : Window
             return;
         }
 
-        string strTimer = string.Format(M(FADDefine.MESSAGE_0010306_ELAPSED), TimeText.Elapsed(watch.Elapsed));
+        string strTimer = string.Format(M(FADDefine.MESSAGE_0010306_ELAPSED), Core.RunTexts.Elapsed(watch.Elapsed));
 
         if (error != null)
         {
@@ -272,7 +272,7 @@ public partial class EffectiveAccessWindow : Window
             RunProgress.IsIndeterminate = true;
         }
 
-        strText = string.Format(Messages.Message(FADDefine.MESSAGE_0010306_ELAPSED), TimeText.Elapsed(p.Elapsed)) + "\u3000\u3000" + strText;
+        strText = string.Format(Messages.Message(FADDefine.MESSAGE_0010306_ELAPSED), Core.RunTexts.Elapsed(p.Elapsed)) + "\u3000\u3000" + strText;
         // Each report replaces the whole status text, so the cancel notice has to be added again
         // here or it would vanish on the next update.
         if (m_run.IsCancelRequested) strText = Messages.Message(FADDefine.MESSAGE_0010753_CANCEL_REQUESTED) + Environment.NewLine + strText;

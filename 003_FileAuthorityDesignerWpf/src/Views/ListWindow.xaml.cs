@@ -467,7 +467,7 @@ public partial class ListWindow : Window
 			return;
 		}
 		if (settings.OutputAuthority && !settings.LicencePassed)
-			System.Windows.MessageBox.Show(this, FreeEditionLimit.NoticeText(), Title, MessageBoxButton.OK, MessageBoxImage.Information);
+			System.Windows.MessageBox.Show(this, LicensedOperations.NoticeText(), Title, MessageBoxButton.OK, MessageBoxImage.Information);
 		// Recorded per run, so the result text reflects the licence at the time the run started.
 		m_bLastRunLimited = settings.OutputAuthority && !settings.LicencePassed;
 		m_result = null;
@@ -596,7 +596,7 @@ public partial class ListWindow : Window
 		return strExtra;
 	}
 
-	private static string Elapsed(TimeSpan elapsed) => TimeText.Elapsed(elapsed);
+	private static string Elapsed(TimeSpan elapsed) => RunTexts.Elapsed(elapsed);
 
 	private void ShowResult(AuthorityListResult result)
 	{
@@ -611,7 +611,7 @@ public partial class ListWindow : Window
 					       + Environment.NewLine + string.Format(M(10987), M(403), M(404))
 					       + (result.IsTruncated ? Environment.NewLine + M(436) + 99000000.ToString("#,0", FADLanguages.DisplayCulture) + ")" : "")
 					       + (result.IsOverExcelLimit ? Environment.NewLine + M(10366) : "")
-					       + (m_bLastRunLimited ? Environment.NewLine + FreeEditionLimit.RowsText() : "");
+					       + (m_bLastRunLimited ? Environment.NewLine + AuthorityOutput.IncompleteText("Incomplete:Free") : "");
 				ShowSheet(result);
 				FlashIfInactive();
 				break;

@@ -312,7 +312,7 @@ namespace FileAuthorityDesigner.Wpf.Views
                 this.Close();
                 return;
             }
-            string elapsed = string.Format(M(10306), TimeText.Elapsed(watch.Elapsed));
+            string elapsed = string.Format(M(10306), RunTexts.Elapsed(watch.Elapsed));
             if (error != null) {
                 this.OutputHistoryStatusText.Text = error.Message;
                 WindowHelpers.Announce(this.OutputHistoryStatusText);

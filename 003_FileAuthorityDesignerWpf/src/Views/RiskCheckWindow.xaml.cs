@@ -196,7 +196,7 @@ namespace FileAuthorityDesigner.Wpf.Views
                 Close();
                 return;
             }
-            string strElapsed = string.Format(M(10306), FileAuthorityDesigner.Wpf.Services.TimeText.Elapsed(watch.Elapsed));
+            string strElapsed = string.Format(M(10306), RunTexts.Elapsed(watch.Elapsed));
             if (error != null)
             {
                 RiskCheckStatusText.Text = error.Message;
@@ -275,7 +275,7 @@ namespace FileAuthorityDesigner.Wpf.Views
             {
                 RunProgress.IsIndeterminate = true;
             }
-            string strLine = string.Format(M(10306), FileAuthorityDesigner.Wpf.Services.TimeText.Elapsed(p.Elapsed)) + "\u3000\u3000" + strStage;
+            string strLine = string.Format(M(10306), RunTexts.Elapsed(p.Elapsed)) + "\u3000\u3000" + strStage;
             // Each progress update replaces the whole status text, so the cancel notice has to be
             // added again here. Otherwise the next update would erase the notice that
             // CancelRequested put in.

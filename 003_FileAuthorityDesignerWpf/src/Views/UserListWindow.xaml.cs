@@ -500,7 +500,7 @@ namespace FileAuthorityDesigner.Wpf.Views
                 return;
             }
             AddNewRows();
-            string strText = M(1064) + " " + p.Found.ToString("#,0", FADLanguages.DisplayCulture) + "　　" + string.Format(M(10306), TimeText.Elapsed(p.Elapsed));
+            string strText = M(1064) + " " + p.Found.ToString("#,0", FADLanguages.DisplayCulture) + "　　" + string.Format(M(10306), RunTexts.Elapsed(p.Elapsed));
             if (p.IsCancelRequested)
             {
                 strText = M(10753) + Environment.NewLine + strText;
