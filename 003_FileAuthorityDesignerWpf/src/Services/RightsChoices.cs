@@ -53,18 +53,6 @@ namespace FileAuthorityDesigner.Wpf.Services
             FileSystemRights.TakeOwnership,
         };
 
-        // 適用先の番号ごとの ExplorerView の適用先のビット
-        private static readonly int[] s_appliesBits =
-        {
-            ExplorerView.APPLY_THIS,
-            ExplorerView.APPLY_THIS | ExplorerView.APPLY_SUBFOLDERS | ExplorerView.APPLY_FILES,
-            ExplorerView.APPLY_THIS | ExplorerView.APPLY_SUBFOLDERS,
-            ExplorerView.APPLY_THIS | ExplorerView.APPLY_FILES,
-            ExplorerView.APPLY_SUBFOLDERS | ExplorerView.APPLY_FILES,
-            ExplorerView.APPLY_SUBFOLDERS,
-            ExplorerView.APPLY_FILES,
-        };
-
         // The texts are read on every use, so they follow a change of the language.
         public static string[] TypeNames => AccessRuleChoices.AccessControlTypeItems;
 
@@ -123,7 +111,7 @@ namespace FileAuthorityDesigner.Wpf.Services
         /// <summary>The flags of an applies-to choice, without NoPropagateInherit.</summary>
         public static void AppliesToFlags(int nIndex, out InheritanceFlags inheritance, out PropagationFlags propagation)
         {
-            Tuple<InheritanceFlags, PropagationFlags> flags = ExplorerView.ToFlags(s_appliesBits[nIndex], false);
+            Tuple<InheritanceFlags, PropagationFlags> flags = ItemApplyOntoSpec.ToFileSystemType((ItemApplyOntoType)nIndex, false);
             inheritance = flags.Item1;
             propagation = flags.Item2;
         }
