@@ -1,11 +1,11 @@
 namespace FileAuthorityDesigner.StartCommand
 {
     /// <summary>
-    /// The form that runs a parsed command line (CommandExecutor.Execute): a GuiSettingCommand or an
-    /// OutputAuthorityCommand. True when the command ran in console mode, false to go on as the GUI.
+    /// What runs a command parsed from the command line (CommandExecutor.Execute).
     /// </summary>
     internal interface ICommandHost
     {
+        /// <summary>Runs the command in console mode; false declines it, and the program starts as a window.</summary>
         bool ExecuteCommand(object command);
     }
 }
