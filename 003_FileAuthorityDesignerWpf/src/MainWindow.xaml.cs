@@ -850,10 +850,10 @@ namespace FileAuthorityDesigner.Wpf
                     StatusText.Text = M(11142);
                     MessageBox.Show(this, M(11142), Title, MessageBoxButton.OK, MessageBoxImage.Information);
                     break;
-                case EventSourceRegistration.RemoveOutcome.AlreadyAbsent:
+                case EventSourceRegistration.RemoveOutcome.NotRegistered:
                     MessageBox.Show(this, M(11143), Title, MessageBoxButton.OK, MessageBoxImage.Information);
                     break;
-                case EventSourceRegistration.RemoveOutcome.Protected:
+                case EventSourceRegistration.RemoveOutcome.OtherFolder:
                     MessageBox.Show(this, string.Format(M(11144), strError), Title, MessageBoxButton.OK, MessageBoxImage.Information);
                     break;
                 default:

@@ -18,7 +18,7 @@ namespace FileAuthorityDesigner.DiskUsage
         /// <summary>
         /// The root directory's record number in NTFS. Path building and summing stop here.
         /// </summary>
-        public const long ROOT = 5;
+        public const long VolumeRecordNumber = 5;
 
         /// <summary>
         /// Arrays are indexed by record number and hold Count entries. Records never named or not
@@ -58,7 +58,7 @@ namespace FileAuthorityDesigner.DiskUsage
                 int nGuard = 0;
                 // Stops at the root, at an unknown parent (-1), or after 1024 steps, so a cyclic
                 // parent chain still ends. The root's own name is never included.
-                while (nCurrent != ROOT && nCurrent >= 0 && nCurrent < Count && nGuard++ < 1024)
+                while (nCurrent != VolumeRecordNumber && nCurrent >= 0 && nCurrent < Count && nGuard++ < 1024)
                 {
                     lsParts.Insert(0, Name[nCurrent]);
                     nCurrent = Parent[nCurrent];   // Check the bounds with the next iteration
@@ -439,7 +439,7 @@ namespace FileAuthorityDesigner.DiskUsage
                 for (int frn = 0; frn < m_nCount; frn++)
                 {
                     // Unused records, unnamed records and the root itself are not summed.
-                    if (!m_inUse[frn] || m_name[frn] == null || frn == ROOT) { continue; }
+                    if (!m_inUse[frn] || m_name[frn] == null || frn == VolumeRecordNumber) { continue; }
                     if (m_isDir[frn])
                     {
                         long nP = m_parent[frn];
@@ -494,7 +494,7 @@ namespace FileAuthorityDesigner.DiskUsage
 
             /// <summary>
             /// Adds from p upward, so a record's totals hold only what lies below it. Stops after
-            /// adding ROOT, at -1, at an out-of-range number, or after 1024 levels.
+            /// adding VolumeRecordNumber, at -1, at an out-of-range number, or after 1024 levels.
             /// </summary>
             private void AddUp(long[] values, long p, long value, long[] counts, long count)
             {
@@ -503,7 +503,7 @@ namespace FileAuthorityDesigner.DiskUsage
                 {
                     values[p] += value;
                     if (counts != null) { counts[p] += count; }
-                    if (p == ROOT) { break; }
+                    if (p == VolumeRecordNumber) { break; }
                     p = m_parent[p];
                 }
             }

@@ -84,7 +84,7 @@ namespace FileAuthorityDesigner.Wpf.Services
         void HoldCancelButtons()
         {
             // A second Begin without End keeps the list of buttons held the first time.
-            if (m_heldButtons != null || Core.RunKeyRule.CancelButtonMayClose(isRunning: true))
+            if (m_heldButtons != null || Core.RunKeyRule.CancelButtonMayClose(IsBusy: true))
                 return;
 
             var strHeld = new List<Button>();

@@ -7,7 +7,7 @@ namespace FileAuthorityDesigner.Wpf.Services
     // 例外を表示用のエラー文言にする。
     internal static class ErrorText
     {
-        public static string Of(Exception ex, bool IsApply)
+        public static string Of(Exception ex, bool IsApply = false)
         {
             // The innermost exception decides the message, so wrapped errors are sorted by their
             // cause.

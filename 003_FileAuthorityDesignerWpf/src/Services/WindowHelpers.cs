@@ -63,7 +63,7 @@ internal static class WindowHelpers
             // Any failure, such as a missing file or no associated program, is logged and shown as
             // a warning owned by the window. Nothing is rethrown.
             FADLog.Error(strLogName, error);
-            MessageBox.Show(owner, Wpf.Lib.ErrorText.Of(error, false), owner.Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show(owner, ErrorText.Of(error, false), owner.Title, MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 

@@ -4,7 +4,7 @@ using System.Security.AccessControl;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using FAD = FileAuthorityDesigner.Lib.FADDefine;
+using FAD = FileAuthorityDesigner.FADDefine;
 using M = FileAuthorityDesigner.Lib.Messages;
 using Rights = FileAuthorityDesigner.Wpf.Services.RightsChoices;
 using FileAuthorityDesigner.Lib;

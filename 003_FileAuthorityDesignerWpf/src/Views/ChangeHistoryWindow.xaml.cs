@@ -120,7 +120,7 @@ public partial class ChangeHistoryWindow : Window
             // thread, and nFiles reaches m_nFiles only on success.
             m_all = await Task.Run(() =>
             {
-                return ChangeHistory.Load(ref nFiles);
+                return ChangeHistory.Load(out nFiles);
             });
             m_nFiles = nFiles;
         }

@@ -168,7 +168,7 @@ public partial class DiskUsageWindow : Window
 		DeltaColumn.Visibility = Visibility.Collapsed;
 		FolderGrid.ItemsSource = null;
 		m_nProgress = 0;
-		CancellationToken token = m_run.Begin(bCancelEscapeAlsoCloses: true);
+		CancellationToken token = m_run.Begin(isReadOnly: true);
 		RunProgress.Value = 0.0;
 		UpdateButtons();
 		CancelButton.Focus();
@@ -416,8 +416,8 @@ public partial class DiskUsageWindow : Window
 		{
 			DateTime? scannedAt = null;
 			// scannedAt is captured by the lambda, so after the await it holds whatever
-			// ReadPrevious set through the ref.
-			Dictionary<string, long> dictionary = await System.Threading.Tasks.Task.Run(() => DiskUsageReport.ReadPrevious(strFile, ref scannedAt));
+			// ReadPrevious set through the out.
+			Dictionary<string, long> dictionary = await System.Threading.Tasks.Task.Run(() => DiskUsageReport.ReadPrevious(strFile, out scannedAt));
 			m_previous = dictionary;
 			m_strPreviousInfo = DiskUsageReport.PreviousInfo(m_result, dictionary, strFile, scannedAt, FADLanguages.DisplayCulture);
 			DeltaColumn.Visibility = Visibility.Visible;

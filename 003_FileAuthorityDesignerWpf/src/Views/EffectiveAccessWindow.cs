@@ -243,13 +243,13 @@ public partial class EffectiveAccessWindow : Window
         string strText;
         switch (p.Stage)
         {
-            case EffectiveAccess.Stage.Scan:
+            case EffectiveAccess.Stage.Accounts:
                 strText = Messages.Message(FADDefine.MESSAGE_0010748_SCAN_START);
                 break;
-            case EffectiveAccess.Stage.BuildMask:
+            case EffectiveAccess.Stage.Reading:
                 strText = Messages.Message(FADDefine.MESSAGE_0010749_EFFECTIVE_ACCESS_BUILD_MASK);
                 break;
-            case EffectiveAccess.Stage.EvaluateRows:
+            case EffectiveAccess.Stage.Matching:
                 strText = string.Format(Messages.Message(FADDefine.MESSAGE_0010750_EFFECTIVE_ACCESS_EVALUATE),
                     p.Done.ToString("#,0", FADLanguages.DisplayCulture), p.Total.ToString("#,0", FADLanguages.DisplayCulture));
                 break;
@@ -259,7 +259,7 @@ public partial class EffectiveAccessWindow : Window
         }
 
         // A Total of 0 would give a zero Maximum, so the bar stays indeterminate instead.
-        if (p.Stage == EffectiveAccess.Stage.EvaluateRows && p.Total > 0)
+        if (p.Stage == EffectiveAccess.Stage.Matching && p.Total > 0)
         {
             RunProgress.IsIndeterminate = false;
             RunProgress.Maximum = p.Total;

@@ -401,10 +401,10 @@ namespace FileAuthorityDesigner.Wpf.Views
             OrphanSid.Plan plan = m_plan;
             OrphanSid.Result counts = null;
             List<OrphanSid.Item> done = null;
-            // counts and done are locals captured by the lambda and passed by ref, so their values
+            // counts and done are locals captured by the lambda and passed as out, so their values
             // after the await are whatever Remove left in them.
             FileAuthorityDesigner.Core.FadRunResult run = await m_flow.RemoveAsync((progress, token) =>
-                OrphanSid.Remove(plan, progress, token, ref counts, ref done));
+                OrphanSid.Remove(plan, progress, token, out counts, out done));
             // When there is no run result, the plan, the grid and the buttons are left as they
             // were.
             if (run == null)

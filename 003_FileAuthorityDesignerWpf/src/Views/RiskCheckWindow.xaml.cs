@@ -251,11 +251,11 @@ namespace FileAuthorityDesigner.Wpf.Views
                 return;
             }
             string strStage;
-            if (p.Stage == EffectiveAccess.Stage.Discovery)
+            if (p.Stage == EffectiveAccess.Stage.Reading)
             {
                 strStage = M(10749);
             }
-            else if (p.Stage == EffectiveAccess.Stage.Check)
+            else if (p.Stage == EffectiveAccess.Stage.Matching)
             {
                 strStage = string.Format(M(10755), p.Done.ToString("#,0", FADLanguages.DisplayCulture), p.Total.ToString("#,0", FADLanguages.DisplayCulture));
             }
@@ -265,7 +265,7 @@ namespace FileAuthorityDesigner.Wpf.Views
             }
             // A determinate bar needs a known total. The Total > 0 check keeps Maximum from being
             // zero, and Min keeps Value from going past Maximum if Done overshoots.
-            if (p.Stage == EffectiveAccess.Stage.Check && p.Total > 0)
+            if (p.Stage == EffectiveAccess.Stage.Matching && p.Total > 0)
             {
                 RunProgress.IsIndeterminate = false;
                 RunProgress.Maximum = p.Total;

@@ -51,13 +51,13 @@ namespace FileAuthorityDesigner.Wpf.Views
                 return;
             }
 
-            // ShareNameOf fills strServer through ref. It stays null until that call.
+            // ShareNameOf fills strServer through out. It stays null until that call.
             string strServer = null;
             string strShare;
             try
             {
                 strShare = await System.Threading.Tasks.Task.Run(() =>
-                    ShareAccessView.ShareNameOf(strFolder, ref strServer));
+                    ShareAccessView.ShareNameOf(strFolder, out strServer));
             }
             catch (Exception error)
             {
