@@ -87,5 +87,28 @@ namespace FileAuthorityDesigner
         public const int MESSAGE_0000011119_CAPTION_Dialog_ChangeHistory = 11119;
         public const int MESSAGE_0000011182_Error_UnresolvedSid = 11182;
         public const int MESSAGE_0000011184_Error_StaleCredential = 11184;
+
+        // The effective-access window names its ids with seven digits.
+        public const int MESSAGE_0010158_CREATE = 10158;
+        public const int MESSAGE_0010159_BROWSE = 10159;
+        public const int MESSAGE_0010164_NORMAL_INPUT_CSV = 10164;
+        public const int MESSAGE_0010165_CLOSE = 10165;
+        public const int MESSAGE_0010175_EFFECTIVE_ACCESS_BUILDER_TITLE = 10175;
+        public const int MESSAGE_0010184_EFFECTIVE_ACCESS_EXPLANATION = 10184;
+        public const int MESSAGE_0010188_EFFECTIVE_ACCESS_ACCOUNT = 10188;
+        public const int MESSAGE_0010189_EFFECTIVE_ACCESS_INPUT_CSV = 10189;
+        public const int MESSAGE_0010190_EFFECTIVE_ACCESS_INHERITED = 10190;
+        public const int MESSAGE_0010191_EFFECTIVE_ACCESS_DONE = 10191;
+        public const int MESSAGE_0010192_EFFECTIVE_ACCESS_NEED_FILES = 10192;
+        public const int MESSAGE_0010196_EFFECTIVE_ACCESS_REPORT = 10196;
+        public const int MESSAGE_0010306_ELAPSED = 10306;
+        public const int MESSAGE_0010748_SCAN_START = 10748;
+        public const int MESSAGE_0010749_EFFECTIVE_ACCESS_BUILD_MASK = 10749;
+        public const int MESSAGE_0010750_EFFECTIVE_ACCESS_EVALUATE = 10750;
+        public const int MESSAGE_0010751_EFFECTIVE_ACCESS_WRITE = 10751;
+        public const int MESSAGE_0010752_CANCELLED = 10752;
+        public const int MESSAGE_0010753_CANCEL_REQUESTED = 10753;
+        public const int MESSAGE_0010754_CLOSE_AFTER_CANCEL_CONFIRM = 10754;
+        public const int MESSAGE_0010955_BUTTON_TOOLTIP = 10955;
     }
 }
