@@ -20,7 +20,7 @@ namespace FileAuthorityDesigner.Wpf.Cmd
         /// <summary>
         /// The command switches, taken from args[0]; /dir may also stand later (CommandLineAnalyzer).
         /// </summary>
-        internal static readonly string[] Switches = { "/dir", "/batch", "/diff", "/access", "/orphan", "/unused", "/filehash", "/risk" };
+        private static readonly string[] Switches = { "/dir", "/batch", "/diff", "/access", "/orphan", "/unused", "/filehash", "/risk" };
 
         private static bool s_bAttached;
 
