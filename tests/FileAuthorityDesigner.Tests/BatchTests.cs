@@ -9,6 +9,7 @@ using Xunit;
 
 namespace FileAuthorityDesigner.Tests
 {
+	[Collection("Console")]
 	public class BatchTests
 	{
 		// One folder in memory: whatever path the batch opens, it reads and writes this DACL.
@@ -49,6 +50,65 @@ namespace FileAuthorityDesigner.Tests
 
 				// A change list must be .tsv, .txt or .xml.
 				Assert.Equal(2, CommandRunner.ExecuteBatch(new[] { "/batch", Path.ChangeExtension(strFile, ".csv") }, folder, account => true));
+			}
+			finally {
+				File.Delete(strFile);
+			}
+		}
+
+		// Every faulty line is named with its number, and then nothing runs, not even the good lines.
+		[Fact]
+		public void ListWithErrorsNamesEachLineAndAppliesNothing()
+		{
+			SavedList.Init();
+			const string SDDL = "D:(A;;FA;;;SY)";
+			var folder = new MemoryFolder();
+			folder.Security.SetSecurityDescriptorSddlForm(SDDL);
+			string strFile = Path.Combine(Path.GetTempPath(), "fad-batch-" + Guid.NewGuid().ToString("N") + ".txt");
+			string[] lines = {
+				"# FAD batch v2",
+				"# mode: sideways",
+				"add\tC:\\Data\tS-1-5-32-545\tModify\t2\tAllow",
+				"move\tC:\\Data",
+				"remove\tC:\\Data",
+				"add\tC:\\Data\tS-1-5-32-545\tReadish\t2\tAllow",
+				"add\tC:\\Data\tS-1-5-32-545\tRead\t\tAllow",
+				"add\tC:\\Data\tS-1-5-32-545\tRead\t9\tAllow",
+				"add\tC:\\Data\tS-1-5-32-545\tRead\t2\tMaybe",
+				"inherit\tC:\\Data",
+				"noinherit\tC:\\Data",
+				"remove\tData\tS-1-5-32-545",
+				"remove\tC:\\Data\tCORP\\ghost",
+				"remove\tC:\\Data\t ",
+			};
+			object[][] errors = {
+				new object[] { 2, string.Format(Messages.Message(11090), "sideways") },
+				new object[] { 4, string.Format(Messages.Message(11082), "move") },
+				new object[] { 5, string.Format(Messages.Message(11081), 3) },
+				new object[] { 6, string.Format(Messages.Message(11083), "Readish") },
+				new object[] { 7, string.Format(Messages.Message(11146), @"C:\Data") },
+				new object[] { 8, string.Format(Messages.Message(11084), "9") },
+				new object[] { 9, string.Format(Messages.Message(11085), "Maybe") },
+				new object[] { 11, string.Format(Messages.Message(11089), @"C:\Data", 10) },
+				new object[] { 12, string.Format(Messages.Message(11086), "Data") },
+				new object[] { 13, string.Format(Messages.Message(11088), @"CORP\ghost") },
+				new object[] { 14, Messages.Message(11087) },
+			};
+			try {
+				File.WriteAllLines(strFile, lines);
+				string strText;
+				Assert.Equal(2, SavedList.Run(() => CommandRunner.ExecuteBatch(new[] { "/batch", strFile }, folder, account => account != @"CORP\ghost"), out strText));
+				Assert.Contains(string.Format(Messages.Message(11095), errors.Length), strText);
+				foreach (object[] error in errors)
+					Assert.Contains(string.Format(Messages.Message(11079), error), strText);
+				Assert.Equal(SDDL, folder.Security.GetSecurityDescriptorSddlForm(AccessControlSections.Access));
+
+				File.WriteAllLines(strFile, new[] { "", lines[2] });    // no header
+				Assert.Equal(2, SavedList.Run(() => CommandRunner.ExecuteBatch(new[] { "/batch", strFile }, folder, account => true), out strText));
+				Assert.Contains(string.Format(Messages.Message(11079), 2, Messages.Message(11080)), strText);
+				File.WriteAllText(strFile, "\r\n");
+				Assert.Equal(2, SavedList.Run(() => CommandRunner.ExecuteBatch(new[] { "/batch", strFile }, folder, account => true), out strText));
+				Assert.Contains(Messages.Message(11092), strText);
 			}
 			finally {
 				File.Delete(strFile);
