@@ -154,7 +154,7 @@ namespace FileAuthorityDesigner.Wpf.Services
             uint cchDomain = (uint)sbDomain.Capacity;
 
             // A name or domain longer than 256 characters makes the call fail, giving null.
-            if (!NativeMethods.LookupAccountSid(strServer, asidData, sbName, ref cchName, sbDomain, ref cchDomain, out sidType))
+            if (!NativeMethods.LookupAccountSid(strServer, asidData, sbName, ref cchName, sbDomain, ref cchDomain, ref sidType))
             {
                 return null;
             }
