@@ -911,7 +911,7 @@ namespace FileAuthorityDesigner.Xlsx
 				foreach (Span column in columns)
 				{
 					Rectangle cell = new Rectangle(column.Start, 0, column.Size, m_nHeaderHeight);
-					text.Draw(ColumnName(column.Index), m_baseFont, cell, Rectangle.Intersect(cell, header), SystemColors.ControlText,
+					text.Draw(XlsxRef.Column(column.Index), m_baseFont, cell, Rectangle.Intersect(cell, header), SystemColors.ControlText,
 						TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
 				}
 				foreach (Span row in rows)
@@ -1008,19 +1008,6 @@ namespace FileAuthorityDesigner.Xlsx
 					x += tab.Width;
 				}
 			}
-		}
-
-		/// <summary>
-		/// 列の名前（0 → A、26 → AA）
-		/// </summary>
-		private static string ColumnName(int nColumn)
-		{
-			string str = "";
-			for (int n = nColumn + 1; n > 0; n = (n - 1) / 26)
-			{
-				str = (char)('A' + (n - 1) % 26) + str;
-			}
-			return str;
 		}
 
 		private Rectangle FilterButton(Span row, Span column)
