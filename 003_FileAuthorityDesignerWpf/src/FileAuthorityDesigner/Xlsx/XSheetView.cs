@@ -1114,7 +1114,7 @@ namespace FileAuthorityDesigner.Xlsx
 			int nColumn1 = Math.Min(m_nActiveColumn, m_nAnchorColumn), nColumn2 = Math.Max(m_nActiveColumn, m_nAnchorColumn);
 			if ((long)(nRow2 - nRow1 + 1) * (nColumn2 - nColumn1 + 1) > COPY_MAX_CELLS)
 			{
-				MessageBox.Show(this, FileAuthorityDesigner.Lib.Messages.Message(10371), "", MessageBoxButtons.OK, MessageBoxIcon.Information);
+				MessageBox.Show(this, Msg(10371), "", MessageBoxButtons.OK, MessageBoxIcon.Information);
 				return;
 			}
 			StringBuilder sb = new StringBuilder();
