@@ -14,19 +14,17 @@ namespace FileAuthorityDesigner.Wpf.Services
         private const int VERSION_PROFESSIONAL = 1;
         private const int VERSION_ENTERPRISE = 2;
 
-        private static PIDValues s_values;
         private static bool? s_bAdministrator;
 
-        /// <summary>Reads the licence of this PC. Called at start and after a key is registered or removed.</summary>
+        /// <summary>Logs the licence of this PC. Called at start and after a key is registered or removed.</summary>
         public static void Load()
         {
-            s_values = GlobalPIDValues.pidValues;
             FADLog.Info("Licence: " + EditionText());
         }
 
         private static PIDValues Values
         {
-            get { return s_values ?? GlobalPIDValues.pidValues; }
+            get { return GlobalPIDValues.pidValues; }
         }
 
         /// <summary>A time-limited licence counts until the end of its last day.</summary>

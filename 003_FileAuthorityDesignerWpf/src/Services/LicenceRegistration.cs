@@ -39,7 +39,7 @@ namespace FileAuthorityDesigner.Wpf.Services
             return strKey;
         }
 
-        /// <summary>Registers a key and reads the licence again when it is taken.</summary>
+        /// <summary>Registers a key, and logs the licence again when it is taken.</summary>
         public static LicenceRegisterResult Register(string strKey)
         {
             if (string.IsNullOrWhiteSpace(strKey) || !GlobalPIDValues.Register(strKey.Trim()))
