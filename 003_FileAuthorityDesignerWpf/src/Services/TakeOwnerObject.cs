@@ -70,7 +70,6 @@ namespace FileAuthorityDesigner.Wpf.Services
         {
             private readonly IntPtr m_hToken;
             private readonly byte[] m_previous = new byte[1024];
-            private bool m_bAdjusted;
 
             public Privileges(params string[] names)
             {
@@ -92,8 +91,7 @@ namespace FileAuthorityDesigner.Wpf.Services
                 }
                 // A privilege the account lacks stays off (ERROR_NOT_ALL_ASSIGNED); Windows then refuses
                 // the owner itself, which SetOwner reports.
-                m_bAdjusted = AdjustTokenPrivileges(m_hToken, false, state, (uint)m_previous.Length, m_previous, out _);
-                if (!m_bAdjusted)
+                if (!AdjustTokenPrivileges(m_hToken, false, state, (uint)m_previous.Length, m_previous, out _))
                 {
                     Win32Exception error = new Win32Exception();
                     CloseHandle(m_hToken);
@@ -103,10 +101,7 @@ namespace FileAuthorityDesigner.Wpf.Services
 
             public void Dispose()
             {
-                if (m_bAdjusted)
-                {
-                    AdjustTokenPrivileges(m_hToken, false, m_previous, 0, null, out _);
-                }
+                AdjustTokenPrivileges(m_hToken, false, m_previous, 0, null, out _);
                 CloseHandle(m_hToken);
             }
         }
