@@ -8,7 +8,7 @@ namespace FileAuthorityDesigner.Wpf.Services
         public bool DomainEnabled { get; private set; }
         public bool DomainChecked { get; private set; }
         public bool LocalEnabled { get; private set; }
-        public bool LocalChecked { get; private set; }
+        public bool LocalChecked => !DomainChecked;
 
         /// <summary>
         /// The domain can be listed when the PC is joined and the domain name is not the PC's own
@@ -25,7 +25,6 @@ namespace FileAuthorityDesigner.Wpf.Services
             place.LocalEnabled = Same(strServerNameFixed, strMachineName);
             place.DomainChecked = place.DomainEnabled
                                   && (!place.LocalEnabled || !Same(strUserDomainName, strMachineName));
-            place.LocalChecked = !place.DomainChecked;
             return place;
         }
 
