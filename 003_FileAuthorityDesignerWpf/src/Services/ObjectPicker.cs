@@ -63,16 +63,12 @@ namespace FileAuthorityDesigner.Wpf.Services
         {
             try
             {
-                IntPtr hWnd = owner != null ? new WindowInteropHelper(owner).Handle : IntPtr.Zero;
-                return Pick(hWnd, IsMulti);
+                return Pick(new WindowInteropHelper(owner).Handle, IsMulti);
             }
             catch (Exception ex)
             {
                 FADLog.Error("ObjectPicker", ex);
-                if (owner != null)
-                    MessageBox.Show(owner, Messages.Message(11042), owner.Title, MessageBoxButton.OK, MessageBoxImage.Warning);
-                else
-                    MessageBox.Show(Messages.Message(11042), "File Authority Designer", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(owner, Messages.Message(11042), owner.Title, MessageBoxButton.OK, MessageBoxImage.Warning);
                 return null;
             }
         }

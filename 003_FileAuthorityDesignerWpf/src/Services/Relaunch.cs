@@ -37,7 +37,7 @@ namespace FileAuthorityDesigner.Wpf.Services
                     Verb = "runas",
                     WorkingDirectory = AppContext.BaseDirectory,
                     // The consent window belongs to this window.
-                    ErrorDialogParentHandle = owner != null ? new WindowInteropHelper(owner).Handle : IntPtr.Zero,
+                    ErrorDialogParentHandle = new WindowInteropHelper(owner).Handle,
                 };
                 if (!string.IsNullOrEmpty(strPath))
                 {
@@ -76,7 +76,7 @@ namespace FileAuthorityDesigner.Wpf.Services
                 CREDUI_INFO ui = new CREDUI_INFO
                 {
                     cbSize = Marshal.SizeOf<CREDUI_INFO>(),
-                    hwndParent = owner != null ? new WindowInteropHelper(owner).Handle : IntPtr.Zero,
+                    hwndParent = new WindowInteropHelper(owner).Handle,
                     pszMessageText = strPrompt,
                     pszCaptionText = strTitle,
                 };
