@@ -100,7 +100,8 @@ namespace FileAuthorityDesigner
             columns.Add(((EventLogEntryType)data[0]).ToString());
             columns.Add(Message(data[2]));
             columns.Add(Message(1216) + Environment.MachineName);
-            columns.Add(string.IsNullOrEmpty(strPath) ? "" : Message(1217) + MachineOf(strPath) + " (" + strPath + ")");
+            // The target machine is the server of a UNC path, otherwise this PC.
+            columns.Add(string.IsNullOrEmpty(strPath) ? "" : Message(1217) + (ServerSidNames.ServerOf(strPath) ?? Environment.MachineName) + " (" + strPath + ")");
             columns.Add(Message(1219) + Process.GetCurrentProcess().Id.ToString());
             foreach (string strLine in (strText ?? "").Replace("\r\n", "\n").Split('\n'))
             {
@@ -118,18 +119,6 @@ namespace FileAuthorityDesigner
             {
                 WriteText(string.Join("\t", columns.ToArray()));
             }
-        }
-
-        /// <summary>The server of a UNC path, otherwise this PC.</summary>
-        private static string MachineOf(string strPath)
-        {
-            string strRest = LongPath.RemovePrefix(strPath);
-            if (strRest.StartsWith("\\\\", StringComparison.Ordinal))
-            {
-                string[] parts = strRest.Substring(2).Split('\\');
-                return parts[0];
-            }
-            return Environment.MachineName;
         }
 
         private static string Message(int nMessage)
