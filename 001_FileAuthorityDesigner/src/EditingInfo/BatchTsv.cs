@@ -281,8 +281,7 @@ namespace FileAuthorityDesigner.EditingInfo
             {
                 throw new BatchTsvException(string.Format(Messages.Message(11084), text));
             }
-            var onto = ItemApplyOntoSpec.ToFileSystemType((ItemApplyOntoType)index, isNoPI);
-            return Tuple.Create(onto.Item1, onto.Item2);
+            return ItemApplyOntoSpec.ToFileSystemType((ItemApplyOntoType)index, isNoPI);
         }
     }
 
