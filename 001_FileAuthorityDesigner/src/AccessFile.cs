@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Security.AccessControl;
 using System.Security.Principal;
@@ -23,11 +22,6 @@ namespace FileAuthorityDesigner
         protected System.IO.DirectoryInfo directoryInfo;
         protected System.IO.FileInfo fileInfo;
         private string m_strOwner;
-
-        /// <summary>
-        /// Owner names by SID text, shared by every instance until ClearOwnerCache.
-        /// </summary>
-        private static readonly Dictionary<string, string> s_ownerNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public AccessFile()
         {
@@ -150,38 +144,16 @@ namespace FileAuthorityDesigner
         protected void SetSecurityForOwner(FileSystemSecurity security)
         {
             SecurityIdentifier sid = security.GetOwner(typeof(SecurityIdentifier)) as SecurityIdentifier;
-            if (sid == null)
-            {
-                this.m_strOwner = OWNER_UNKNOWN;
-                return;
-            }
-            string strName;
-            lock (s_ownerNames)
-            {
-                if (s_ownerNames.TryGetValue(sid.Value, out strName))
-                {
-                    this.m_strOwner = strName;
-                    return;
-                }
-            }
-            // The lookup runs outside the lock; two threads may resolve the same SID once each.
-            strName = SidNameCache.Translate(sid).Value;
-            lock (s_ownerNames)
-            {
-                s_ownerNames[sid.Value] = strName;
-            }
-            this.m_strOwner = strName;
+            // SidNameCache keeps the names, so each SID is looked up once.
+            this.m_strOwner = sid == null ? OWNER_UNKNOWN : SidNameCache.Translate(sid).Value;
         }
 
         /// <summary>
-        /// 所有者名のキャッシュを空にする
+        /// 所有者名のキャッシュを空にする（所有者名は SidNameCache が覚えている）
         /// </summary>
         public static void ClearOwnerCache()
         {
-            lock (s_ownerNames)
-            {
-                s_ownerNames.Clear();
-            }
+            SidNameCache.Clear();
         }
     }
 }
