@@ -284,7 +284,7 @@ namespace FileAuthorityDesigner.Lib
         public static string ToDisplay(string strNTAccount_LongName_Original, string strServerName_Fixed, string strServerName_FileRoot)
         {
             string strName = strNTAccount_LongName_Original;
-            if (strName.StartsWith("S-1-", StringComparison.Ordinal))
+            if (ServerSidNames.IsSidText(strName))
             {
                 try
                 {
@@ -327,7 +327,7 @@ namespace FileAuthorityDesigner.Lib
             }
             try
             {
-                if (SamAccountName.StartsWith("S-1-", StringComparison.Ordinal))
+                if (ServerSidNames.IsSidText(SamAccountName))
                 {
                     return new SecurityIdentifier(SamAccountName);
                 }
