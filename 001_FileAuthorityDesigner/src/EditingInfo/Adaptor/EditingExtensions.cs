@@ -87,15 +87,7 @@ namespace FileAuthorityDesigner.EditingInfo.Adaptor
 
         private static bool AccountExists(string account)
         {
-            try
-            {
-                RealFileSystem.ToIdentity(account).Translate(typeof(SecurityIdentifier));
-                return true;
-            }
-            catch (Exception)
-            {
-                return false;
-            }
+            return BatchExecutor.SidOf(RealFileSystem.Instance, account) != null;
         }
     }
 }
