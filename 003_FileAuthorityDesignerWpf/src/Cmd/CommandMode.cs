@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using FileAuthorityDesigner.Core;
 using FileAuthorityDesigner.Lib;
 using FileAuthorityDesigner.StartCommand;
 using FileAuthorityDesigner.Wpf.Services;
@@ -82,7 +83,11 @@ namespace FileAuthorityDesigner.Wpf.Cmd
             args = CommandProgress.TakeOption(args);
             switch (args[0].Trim().ToLower())
             {
-                case "/batch": return CommandRunner.ExecuteBatch(args);
+                case "/batch":
+                    // Batch apply writes ACLs, so the Free edition is refused here as in the window.
+                    if (!LicensedOperations.Check(LicensedOperation.BatchApply, Licence.IsLicensed, Console.Write))
+                        return 2;
+                    return CommandRunner.ExecuteBatch(args);
                 case "/diff": return CommandRunner.ExecuteAuditDiff(args);
                 case "/access": return CommandRunner.ExecuteEffectiveAccess(args);
                 case "/orphan": return CommandRunner.ExecuteOrphanSid(args, Licence.IsEnterprise);
