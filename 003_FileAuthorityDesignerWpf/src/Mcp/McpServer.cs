@@ -21,20 +21,17 @@ namespace FileAuthorityDesigner.Wpf.Mcp
     {
         private const string OPTION = "--mcp";
 
-        /// <summary>
-        /// The tools: switch, how many arguments stand before its options when it writes /json (-1: no
-        /// JSON), and description.
-        /// </summary>
-        private static readonly (string Switch, int JsonAfter, string Description)[] s_tools =
+        /// <summary>The tools: switch and description.</summary>
+        private static readonly (string Switch, string Description)[] s_tools =
         {
-            ("/dir", 0, "Permission list of a folder: folder, then options such as /list /tree /auth /user /level n /file /format /history."),
-            ("/batch", -1, "Apply a change list: the batch file (.tsv .txt .xml)."),
-            ("/diff", 2, "Audit report of the changes between two saved lists: previous, current, then /file /diffinherited."),
-            ("/access", 2, "Effective access of an account in a saved list: account, list, then /file /accessinherited."),
-            ("/orphan", 1, "Deleted accounts (orphan SIDs) in a saved list: list, then /file /remove."),
-            ("/unused", 1, "Unused or disabled accounts in a saved list: list, then /disabled /days /ou /accounts /file /remove."),
-            ("/filehash", -1, "Changed files by hash: folder, then /previous /quick /file."),
-            ("/risk", 1, "Risky permissions in a saved list: list, then /file /all."),
+            ("/dir", "Permission list of a folder: folder, then options such as /list /tree /auth /user /level n /file /format /history /json; /json - gives the JSON as the answer."),
+            ("/batch", "Apply a change list: the batch file (.tsv .txt .xml)."),
+            ("/diff", "Audit report of the changes between two saved lists: previous, current, then /file /diffinherited /json; /json - gives the JSON as the answer."),
+            ("/access", "Effective access of an account in a saved list: account, list, then /file /accessinherited /json; /json - gives the JSON as the answer."),
+            ("/orphan", "Deleted accounts (orphan SIDs) in a saved list: list, then /file /remove /json; /json - gives the JSON as the answer."),
+            ("/unused", "Unused or disabled accounts in a saved list: list, then /disabled /days /ou /accounts /file /remove /json; /json - gives the JSON as the answer."),
+            ("/filehash", "Changed files by hash: folder, then /previous /quick /file."),
+            ("/risk", "Risky permissions in a saved list: list, then /file /all /json; /json - gives the JSON as the answer."),
         };
 
         /// <summary>
@@ -60,39 +57,37 @@ namespace FileAuthorityDesigner.Wpf.Mcp
             builder.Logging.AddConsole(options => options.LogToStandardErrorThreshold = LogLevel.Trace);
             builder.Services.AddMcpServer()
                 .WithStdioServerTransport()
-                .WithTools(s_tools.Select(t => Tool(t.Switch, t.JsonAfter, t.Description)));
+                .WithTools(s_tools.Select(t => Tool(t.Switch, t.Description)));
             await builder.Build().RunAsync();
         }
 
-        private static McpServerTool Tool(string strSwitch, int nJsonAfter, string strDescription)
+        private static McpServerTool Tool(string strSwitch, string strDescription)
         {
             return McpServerTool.Create(
                 ([Description("The arguments after the switch, as on the FADCmd command line.")] string[] args, CancellationToken token) =>
-                    CallAsync(strSwitch, nJsonAfter, args, token),
+                    CallAsync(strSwitch, args, token),
                 new McpServerToolCreateOptions { Name = strSwitch.Substring(1), Description = strDescription });
         }
 
-        private static async Task<CallToolResult> CallAsync(string strSwitch, int nJsonAfter, string[] args, CancellationToken token)
+        private static async Task<CallToolResult> CallAsync(string strSwitch, string[] args, CancellationToken token)
         {
+            // The command line is the call's, as FADCmd would pass it: a /file or /json that names a
+            // file writes that file.
             var command = new List<string> { strSwitch };
             command.AddRange(args ?? new string[0]);
             string[] commandArgs = command.ToArray();
 
-            // The JSON goes to a file and comes back in the answer: "/json -" would write to the channel.
+            // Only "/json -" changes: it would write to standard output, the protocol's channel, so
+            // the JSON goes to a temporary file and comes back as the answer's text.
             string strTempJson = null;
-            if (nJsonAfter >= 0)
+            for (int i = 1; i + 1 < commandArgs.Length; i++)
             {
-                string strJson = CommandRunner.TakeOption(ref commandArgs, "/json");
-                int iRemove = Array.FindIndex(commandArgs, a => a.ToLower() == "/remove");
-                // /json is refused with /remove true, and needs the arguments before the options.
-                bool Remove = iRemove >= 0 && iRemove + 1 < commandArgs.Length && commandArgs[iRemove + 1].ToLower() == "true";
-                if (strJson == "-" || (strJson == null && !Remove && commandArgs.Length > nJsonAfter))
+                if (commandArgs[i].ToLower() == "/json" && commandArgs[i + 1] == "-")
                 {
-                    strTempJson = Path.Combine(Path.GetTempPath(), "FAD_mcp_" + Guid.NewGuid().ToString("N") + ".json");
-                    strJson = strTempJson;
+                    if (strTempJson == null)
+                        strTempJson = Path.Combine(Path.GetTempPath(), "FAD_mcp_" + Guid.NewGuid().ToString("N") + ".json");
+                    commandArgs[i + 1] = strTempJson;
                 }
-                if (strJson != null)
-                    commandArgs = commandArgs.Concat(new[] { "/json", strJson }).ToArray();
             }
 
             await s_gate.WaitAsync(token);
@@ -135,12 +130,14 @@ namespace FileAuthorityDesigner.Wpf.Mcp
                 Console.SetError(errorBefore);
             }
 
-            string strText = captured.ToString() + "Exit code: " + iRC.ToString();
+            string strText = captured.ToString();
             if (strTempJson != null && File.Exists(strTempJson))
             {
-                strText = File.ReadAllText(strTempJson);
+                strText = File.ReadAllText(strTempJson).TrimEnd() + Environment.NewLine;
                 File.Delete(strTempJson);
             }
+            // Every answer ends with the exit code, the JSON ones too.
+            strText += "Exit code: " + iRC.ToString();
             return new CallToolResult
             {
                 Content = new List<ContentBlock> { new TextContentBlock { Text = strText } },
