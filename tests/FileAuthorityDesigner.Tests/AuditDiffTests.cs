@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using FileAuthorityDesigner.Lib;
 using FileAuthorityDesigner.Xlsx;
 using Xunit;
 
@@ -8,29 +7,10 @@ namespace FileAuthorityDesigner.Tests
 {
 	public class AuditDiffTests
 	{
-		// A saved list as the FAD sheet lays it out: the account in row 7 from column 57, one
-		// folder in row 8 with its path (41), level (42), folder mark (43), owner (46) and rights.
-		static void SaveList(string strPath, string strRights)
-		{
-			XWorkbook workbook = XWorkbook.New();
-			XSheet sheet = workbook.Sheets[0];
-			sheet.Name = "FAD";
-			sheet.Cells[1, 54].Value = new DateTime(2024, 4, 1, 9, 0, 0);
-			sheet.Cells[7, 57].Value = @"BUILTIN\Users;Users";
-			sheet.Cells[8, 41].Value = @"C:\Data";
-			sheet.Cells[8, 42].Value = 1;
-			sheet.Cells[8, 43].Value = "F";
-			sheet.Cells[8, 46].Value = @"BUILTIN\Administrators";
-			sheet.Cells[8, 57].Value = strRights;
-			workbook.SaveAs(strPath);
-		}
-
 		[Fact]
 		public void ChangedPermissionIsReported()
 		{
-			lock (typeof(Messages)) {
-				if (!Messages.IsInitialized) { Messages.Init(); FADDefine.Init_Dic(); }
-			}
+			SavedList.Init();
 			string strRoot = Path.Combine(Path.GetTempPath(), "fad-diff-" + Guid.NewGuid().ToString("N"));
 			string strPrevious = Path.Combine(strRoot, "previous.xlsx");
 			string strCurrent = Path.Combine(strRoot, "current.xlsx");
@@ -38,8 +18,8 @@ namespace FileAuthorityDesigner.Tests
 			string strReport = Path.Combine(strRoot, "AuditReport.xlsx");
 			Directory.CreateDirectory(strRoot);
 			try {
-				SaveList(strPrevious, "R+1");
-				SaveList(strCurrent, "M+1");
+				SavedList.Save(strPrevious, new[] { @"BUILTIN\Users;Users" }, new[] { @"C:\Data", "", "R+1" });
+				SavedList.Save(strCurrent, new[] { @"BUILTIN\Users;Users" }, new[] { @"C:\Data", "", "M+1" });
 
 				Assert.Equal(4, CommandRunner.ExecuteAuditDiff(new[] { "/diff", strPrevious, strCurrent, "/json", strJson }));
 				string strText = File.ReadAllText(strJson);

@@ -17,9 +17,7 @@ namespace FileAuthorityDesigner.Tests
 		[Fact]
 		public void DirOverAMissingFolderFailsWithoutAList()
 		{
-			lock (typeof(Messages)) {
-				if (!Messages.IsInitialized) { Messages.Init(); FADDefine.Init_Dic(); }
-			}
+			SavedList.Init();
 			string strMissing = Path.Combine(Path.GetTempPath(), "fad-missing-" + Guid.NewGuid().ToString("N"));
 			string strList = strMissing + ".tsv";
 			TextWriter output = Console.Out;

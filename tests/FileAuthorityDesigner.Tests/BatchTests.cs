@@ -29,9 +29,7 @@ namespace FileAuthorityDesigner.Tests
 		[Fact]
 		public void BatchFileAddsAndRemovesRules()
 		{
-			lock (typeof(Messages)) {
-				if (!Messages.IsInitialized) { Messages.Init(); FADDefine.Init_Dic(); }
-			}
+			SavedList.Init();
 			var folder = new MemoryFolder();
 			folder.Security.SetSecurityDescriptorSddlForm("D:(A;;FA;;;SY)(A;;0x1200a9;;;BG)");
 			string strFile = Path.Combine(Path.GetTempPath(), "fad-batch-" + Guid.NewGuid().ToString("N") + ".tsv");

@@ -18,9 +18,7 @@ namespace FileAuthorityDesigner.Tests
 		[Fact]
 		public void EventsWrittenByFADEventLogAreReadBack()
 		{
-			lock (typeof(Messages)) {
-				if (!Messages.IsInitialized) { Messages.Init(); FADDefine.Init_Dic(); }
-			}
+			SavedList.Init();
 			string strFolder = Path.Combine(Path.GetTempPath(), "fad-history-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(strFolder);
 			AppDomain.CurrentDomain.SetData("APP_CONTEXT_BASE_DIRECTORY", strFolder + Path.DirectorySeparatorChar);

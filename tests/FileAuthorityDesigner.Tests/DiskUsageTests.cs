@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Text;
 using FileAuthorityDesigner.Core;
 using FileAuthorityDesigner.DiskUsage;
-using FileAuthorityDesigner.Lib;
 using FileAuthorityDesigner.Xlsx;
 using Xunit;
 
@@ -69,9 +68,7 @@ namespace FileAuthorityDesigner.Tests
 		[Fact]
 		public void FolderSizesIncludeWhatIsBelowAndGoToTheSheet()
 		{
-			lock (typeof(Messages)) {
-				if (!Messages.IsInitialized) { Messages.Init(); FADDefine.Init_Dic(); }
-			}
+			SavedList.Init();
 			byte[] mft = new byte[24 * RECORD];
 			PutRecord(mft, 5, 5, ".", true, 0, 0);
 			PutRecord(mft, 16, 5, "Data", true, 0, 0);

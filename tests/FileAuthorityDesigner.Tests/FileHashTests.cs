@@ -11,9 +11,7 @@ namespace FileAuthorityDesigner.Tests
 		[Fact]
 		public void FileChangedSincePreviousRunIsReported()
 		{
-			lock (typeof(Messages)) {
-				if (!Messages.IsInitialized) { Messages.Init(); FADDefine.Init_Dic(); }
-			}
+			SavedList.Init();
 			string strRoot = Path.Combine(Path.GetTempPath(), "fad-filehash-" + Guid.NewGuid().ToString("N"));
 			string strFolder = Path.Combine(strRoot, "data");
 			string strChanged = Path.Combine(strFolder, "sub", "b.txt");

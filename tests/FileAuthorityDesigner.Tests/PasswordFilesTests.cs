@@ -3,7 +3,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using FileAuthorityDesigner.Core;
-using FileAuthorityDesigner.Lib;
 using FileAuthorityDesigner.PasswordCheck;
 using Xunit;
 
@@ -17,9 +16,7 @@ namespace FileAuthorityDesigner.Tests
 		[Fact]
 		public void ScanFindsTheEncryptedZipAndTheFakePdf()
 		{
-			lock (typeof(Messages)) {
-				if (!Messages.IsInitialized) { Messages.Init(); FADDefine.Init_Dic(); }
-			}
+			SavedList.Init();
 			string strFolder = Path.Combine(Path.GetTempPath(), "fad-password-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(strFolder);
 			try {
