@@ -514,6 +514,7 @@ namespace FileAuthorityDesigner
 
                 //巻き込み防止のため取得し直し
                 this.m_arc = null;
+                ResetFileSystemRightsCache();
 
             }
             catch (Exception ex)
