@@ -459,6 +459,13 @@ namespace FileAuthorityDesigner.Core
                         {
                             m_result.AddFailure(strPath, TreeSecurityNative.ErrorText(status));
                             m_reporter.Failed += 1;
+                            // An open folder was counted when its first child opened it; that
+                            // count is taken back now that it has failed.
+                            if (m_open.Count > 0 && Same(m_open.Peek(), strKey))
+                            {
+                                m_result.Written--;
+                                m_reporter.Succeeded--;
+                            }
                         }
                     }
                     else if (securitySet != 0)
