@@ -54,12 +54,12 @@ namespace FileAuthorityDesigner.Tests
 
 		// Scan's own steps after reading the $MFT off the volume: each record through the
 		// scanner's Builder, then Build.
-		static MftScanner.Result Scan(byte[] mft)
+		static MftScanner.Result Scan(byte[] mft, int nSector = SECTOR)
 		{
 			Type builder = typeof(MftScanner).GetNestedType("Builder", BindingFlags.NonPublic);
 			object b = Activator.CreateInstance(builder, mft.Length / RECORD);
 			for (int frn = 0; frn < mft.Length / RECORD; frn++)
-				builder.GetMethod("Parse").Invoke(b, new object[] { mft, frn * RECORD, SECTOR, (long)frn });
+				builder.GetMethod("Parse").Invoke(b, new object[] { mft, frn * RECORD, nSector, (long)frn });
 			MftScanner.Result r = (MftScanner.Result)builder.GetMethod("Build").Invoke(b, new object[] { "X" });
 			r.ScannedAt = new DateTime(2024, 4, 1, 9, 0, 0);
 			return r;
@@ -77,12 +77,16 @@ namespace FileAuthorityDesigner.Tests
 			PutRecord(mft, 19, 17, "b.bin", false, 3000, 8192);
 			PutRecord(mft, 20, 5, "c.bin", false, 50, 4096);
 			PutRecord(mft, 21, 5, "Old", true, 0, 0);
+			// Parse patches the records in place, so the second scan gets its own copy.
+			byte[] mftCopy = (byte[])mft.Clone();
 			MftScanner.Result r = Scan(mft);
 
 			// X:\ 3150 in 3 files and 3 folders, X:\Data 3100 (12288 of 16384 on disk), X:\Data\Sub 3000.
 			Assert.Equal(new long[] { 3150, 3100, 3000 }, new[] { r.Total[5], r.Total[16], r.Total[17] });
 			Assert.Equal(new long[] { 3, 3, 2, 1 }, new[] { r.Files[5], r.Dirs[5], r.Files[16], r.Dirs[16] });
 			Assert.Equal("75.0", DiskUsageReport.PercentText(r, 16, CultureInfo.InvariantCulture));
+			// On a disk with 4096-byte sectors the update sequence still guards every 512 bytes.
+			Assert.Equal(r.Total, Scan(mftCopy, 4096).Total);
 
 			string strFile = Path.Combine(Path.GetTempPath(), "fad-diskusage-" + Guid.NewGuid().ToString("N") + ".xlsx");
 			try {

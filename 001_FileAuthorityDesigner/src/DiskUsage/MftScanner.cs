@@ -195,7 +195,7 @@ namespace FileAuthorityDesigner.DiskUsage
             return nTotal;
         }
 
-        // Update Sequence fixup (§2.3): recover the last 2 bytes of each sector from the USA.
+        // Update Sequence fixup (§2.3): recover the last 2 bytes of each 512-byte block from the USA.
         private static bool Fixup(byte[] b, int o, int nSector)
         {
             // Offset 4 is the update sequence array's offset and offset 6 its entry count: one
@@ -214,9 +214,9 @@ namespace FileAuthorityDesigner.DiskUsage
             // pass would find the restored bytes where the sequence number was.
             for (int i = 1; i < nUsaCount; i++)
             {
-                // The last two bytes of sector i, e.g. bytes 510-511 for i = 1 and 1022-1023 for i
-                // = 2.
-                int nt = o + i * nSector - 2;
+                // The last two bytes of 512-byte block i, e.g. bytes 510-511 for i = 1 and 1022-1023
+                // for i = 2.
+                int nt = o + i * 512 - 2;
                 if (BitConverter.ToUInt16(b, nt) != w0)
                 {
                     return false;   // Parsing something with a broken tail is worse than leaving it out.
