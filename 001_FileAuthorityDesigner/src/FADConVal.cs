@@ -607,7 +607,7 @@ namespace FileAuthorityDesigner
             }
             set
             {
-                _unc.Add (value.ToString ());
+                _unc = value;
             }
         }
 
