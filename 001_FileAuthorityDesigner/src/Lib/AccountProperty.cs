@@ -438,8 +438,14 @@ namespace FileAuthorityDesigner.Lib
                     // account name and looked up again, so it can be shown by its DN.
                     if (dn.StartsWith("S-1-5-21-"))
                     {
-                        string accountName = (new SecurityIdentifier(dn)).Translate(typeof(NTAccount)).Value;
-                        AccountProperty property = AccountDirectory.GetPropertyByAccount(AccountPropertyLoad.Group_SID_Description_Member, accountName, "");
+                        string accountName = dn;
+                        AccountProperty? property = null;
+                        try
+                        {
+                            accountName = (new SecurityIdentifier(dn)).Translate(typeof(NTAccount)).Value;
+                            property = AccountDirectory.GetPropertyByAccount(AccountPropertyLoad.Group_SID_Description_Member, accountName, "");
+                        }
+                        catch (IdentityNotMappedException) { }
                         if (null == property)
                         {
                             string ldapPath = AccountDirectory.GetLdapPathForAccount(this.LongNameFixed, "");
