@@ -271,7 +271,7 @@ namespace FileAuthorityDesigner.Lib
                 // UNC パスの場合
 
                 int serverNameIndex = fullPath.IndexOf(@"\", 2);            // 0   1 2
-                int characterDirectoryIndex = fullPath.IndexOf(@"\", serverNameIndex + 1);     // 3   4 5
+                int characterDirectoryIndex = (serverNameIndex == -1) ? -1 : fullPath.IndexOf(@"\", serverNameIndex + 1);     // 3   4 5
                 if (characterDirectoryIndex == -1) {
                     // たまに \\0000-PC のように共有名がなく要求されるケースあり
                     ret.NetPath = fullPath;
