@@ -20,8 +20,12 @@ namespace FileAuthorityDesigner.Wpf.Services
                 FADLog.Error("", ex);
                 // Owner may be null, in which case the box has no owner and uses the product name
                 // as title.
-                MessageBox.Show(owner, ex.Message, owner != null ? owner.Title : "File Authority Designer",
-                    MessageBoxButton.OK, MessageBoxImage.Error);
+                if (owner != null)
+                    MessageBox.Show(owner, ex.Message, owner.Title,
+                        MessageBoxButton.OK, MessageBoxImage.Error);
+                else
+                    MessageBox.Show(ex.Message, "File Authority Designer",
+                        MessageBoxButton.OK, MessageBoxImage.Error);
                 return false;
             }
         }
