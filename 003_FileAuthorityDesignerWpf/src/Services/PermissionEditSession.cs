@@ -526,6 +526,11 @@ namespace FileAuthorityDesigner.Wpf.Services
             {
                 return;
             }
+            if (HasPendingChanges)
+            {
+                // Pending row edits are pushed into the batch first, as in SetBatchInheriting.
+                m_editor.SetAccessRuleToSecurity();
+            }
             m_batchRoot.ExecuteReplace(BatchPath);
             WriteBatchEditLog(280, "");
             Load();
