@@ -33,7 +33,7 @@ public sealed class AceRow
     private const FileSystemRights OWN_MODIFY = FileSystemRights.Delete;
     private const FileSystemRights OWN_EXECUTE = FileSystemRights.ExecuteFile;
     private const FileSystemRights OWN_READ = FileSystemRights.ListDirectory | FileSystemRights.ReadExtendedAttributes |
-        FileSystemRights.ReadAttributes;
+        FileSystemRights.ReadAttributes | FileSystemRights.ReadPermissions;
     private const FileSystemRights OWN_WRITE = FileSystemRights.Write;
 
     public IdentityReference Identity { get; private set; }
