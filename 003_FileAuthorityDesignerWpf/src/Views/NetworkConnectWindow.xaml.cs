@@ -98,6 +98,8 @@ namespace FileAuthorityDesigner.Wpf.Views
 				return;
 			}
 
+			// The dialog may have been closed while the check was awaited.
+			if (!this.IsVisible) return;
 			// Place and IsServer are set only on success, before DialogResult closes the dialog.
 			this.Place = strText;
 			this.IsServer = IsServerPlace;
