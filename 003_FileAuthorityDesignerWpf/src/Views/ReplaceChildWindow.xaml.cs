@@ -162,9 +162,9 @@ namespace FileAuthorityDesigner.Wpf.Views
                 await window.TrackApplyAsync(task, cts, relay);
             window.ShowDialog();
 
-            // This awaits the same task the window tracked, so the outcome carries the apply
-            // result even when an undo ran afterwards.
-            result = await task;
+            // This takes the apply result the window stored from the same task, so the outcome
+            // carries the apply result even when an undo ran afterwards or the work threw.
+            result = window.m_applyResult ?? await task;
             return new TreeRunOutcome
             {
                 Result = result,
