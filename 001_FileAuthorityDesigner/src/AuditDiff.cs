@@ -368,10 +368,10 @@ namespace FileAuthorityDesigner
             readme.Name = Messages.Message(10121);
             XSheet ledger = workbook.Worksheets.Add();
             ledger.Name = Messages.Message(10122);
-            int nLedgerLastColumn = Convert.ToInt32(1000000);
+            int nLedgerLastRow = Convert.ToInt32(1000000);
             // The sheet keeps one row for the header, so at most 999,999 changes are written. The
             // rest are counted in the summary but absent from the ledger, and IsTruncated is set.
-            int nRows = Math.Min(changes.Count, nLedgerLastColumn - 1);
+            int nRows = Math.Min(changes.Count, nLedgerLastRow - 1);
             result.IsTruncated = changes.Count > nRows;
             string[] headers = { "No", Msg(10141), Msg(10142), Msg(10098), Msg(10099), Msg(10096), Msg(10097), Msg(10124), Msg(10125), Msg(10101), Msg(10102) };
             // The headers and widths arrays must each hold COLUMN_Count entries in the same column
@@ -488,7 +488,7 @@ namespace FileAuthorityDesigner
             }
             if (result.IsTruncated)
             {
-                c[nRow, 0].Value = Msg(10093) + nLedgerLastColumn.ToString();
+                c[nRow, 0].Value = Msg(10093) + nLedgerLastRow.ToString();
                 c[nRow++, 0].Font.Color = Color.Red;
             }
             readme.Cells[0, 0].ColumnWidth = 22;

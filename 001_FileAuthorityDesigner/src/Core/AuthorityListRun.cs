@@ -558,8 +558,8 @@ namespace FileAuthorityDesigner.Core
         {
             try
             {
-                int nColmunMax = SpreadGearFunc.GetColumnEnd(m_param.htUserSids, 57, 10000);
-                SpreadGearFunc.SortNtAccount(m_param.xsInfo, XSortOrientation.Columns, 5, 57, nColmunMax);
+                int nColumnEnd = SpreadGearFunc.GetColumnEnd(m_param.htUserSids, 57, 10000);
+                SpreadGearFunc.SortNtAccount(m_param.xsInfo, XSortOrientation.Columns, 5, 57, nColumnEnd);
             }
             catch (Exception ex)
             {

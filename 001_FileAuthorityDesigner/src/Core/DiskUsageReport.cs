@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using Ext = FileAuthorityDesigner.DiskUsage.MftScanner;
+using FileAuthorityDesigner.DiskUsage;
 using FileAuthorityDesigner.Lib;
 using FileAuthorityDesigner.Xlsx;
 
@@ -30,22 +30,22 @@ namespace FileAuthorityDesigner.Core
 		}
 
 		// ▶ for a folder with children, ▼ while expanded, spaces otherwise
-		public static string NameText(Ext.Result r, int frn, int nDepth, bool IsExpanded)
+		public static string NameText(MftScanner.Result r, int frn, int nDepth, bool IsExpanded)
 		{
 			// A null Children entry means no children and gives three spaces, the same width as
 			// the arrow signs.
 			string sign = r.Children[frn] == null ? "   " : (IsExpanded ? "▼ " : "▶ ");
-			string name = (frn == (int)Ext.VolumeRecordNumber) ? r.Drive + ":\\" : r.Name[frn];
+			string name = (frn == (int)MftScanner.VolumeRecordNumber) ? r.Drive + ":\\" : r.Name[frn];
 			// Three spaces per depth level.
 			return new string(' ', nDepth * 3) + sign + name;
 		}
 
 		// Used area of the parent. Root: its own used area.
-		public static long ParentOnDisk(Ext.Result r, int frn)
+		public static long ParentOnDisk(MftScanner.Result r, int frn)
 		{
 			// The root is compared with its own used area, so its Ratio is 1 whenever that area is
 			// positive.
-			if (frn == (int)Ext.VolumeRecordNumber)
+			if (frn == (int)MftScanner.VolumeRecordNumber)
 			{
 				return r.OnDisk[frn];
 			}
@@ -53,14 +53,14 @@ namespace FileAuthorityDesigner.Core
 		}
 
 		// Share of the parent's used area
-		public static double Ratio(Ext.Result r, int frn)
+		public static double Ratio(MftScanner.Result r, int frn)
 		{
 			long pd = ParentOnDisk(r, frn);
 			// A parent with no used area gives 0 rather than a division by zero.
 			return pd <= 0 ? 0 : (double)r.OnDisk[frn] / pd;
 		}
 
-		public static string PercentText(Ext.Result r, int frn, IFormatProvider format = null)
+		public static string PercentText(MftScanner.Result r, int frn, IFormatProvider format = null)
 		{
 			long pd = ParentOnDisk(r, frn);
 			// For example, 250 of a parent's 1000 gives "25.0". It is blank when the parent has no
@@ -69,7 +69,7 @@ namespace FileAuthorityDesigner.Core
 		}
 
 		// Difference since the previous read. Blank without a previous read.
-		public static string DeltaText(Ext.Result r, Dictionary<string, long> previous, int frn, IFormatProvider format = null)
+		public static string DeltaText(MftScanner.Result r, Dictionary<string, long> previous, int frn, IFormatProvider format = null)
 		{
 			if (previous == null)
 			{
@@ -89,9 +89,9 @@ namespace FileAuthorityDesigner.Core
 		}
 
 		// Post-scan summary text.
-		public static string SummaryText(Ext.Result r, string strPreviousInfo, IFormatProvider format = null)
+		public static string SummaryText(MftScanner.Result r, string strPreviousInfo, IFormatProvider format = null)
 		{
-			long FRN = (int)Ext.VolumeRecordNumber;
+			long FRN = (int)MftScanner.VolumeRecordNumber;
 			string s = string.Format(Msg(10391),
 				r.Drive,
 				string.Format(Msg(10428), SizeText(r.OnDisk[FRN], format), SizeText(r.Total[FRN], format)),
@@ -106,13 +106,13 @@ namespace FileAuthorityDesigner.Core
 		}
 
 		// Previous line: file name + reading date-time + difference.
-		public static string PreviousInfo(Ext.Result r, Dictionary<string, long> previous, string strFile, DateTime? scannedAt, IFormatProvider format = null)
+		public static string PreviousInfo(MftScanner.Result r, Dictionary<string, long> previous, string strFile, DateTime? scannedAt, IFormatProvider format = null)
 		{
 			long before;
 			// previous must be non-null. If the drive root is missing, before stays 0 and the
 			// whole total shows as the difference.
 			previous.TryGetValue((r.Drive + ":\\").ToLowerInvariant(), out before);
-			long d = r.Total[(int)Ext.VolumeRecordNumber] - before;
+			long d = r.Total[(int)MftScanner.VolumeRecordNumber] - before;
 			return string.Format(Msg(10398),
 				Path.GetFileName(strFile),
 				scannedAt.HasValue ? SizeFormat.Date(scannedAt.Value, "yyyy/MM/dd HH:mm", "g", format) : "-",
@@ -122,7 +122,7 @@ namespace FileAuthorityDesigner.Core
 		// Scan errors with known codes get their own messages.
 		public static string ErrorText(Exception error)
 		{
-			Ext.ScanException se = error as Ext.ScanException;
+			MftScanner.ScanException se = error as MftScanner.ScanException;
 			// Only these two scan error codes have their own messages. Everything else shows the
 			// exception text.
 			if (se != null && se.ErrorCode == 5)
@@ -136,14 +136,14 @@ namespace FileAuthorityDesigner.Core
 			return error.Message;
 		}
 
-		public static string DefaultFileName(Ext.Result r)
+		public static string DefaultFileName(MftScanner.Result r)
 		{
 			return "DiskUsage_" + r.Drive + "_" + r.ScannedAt.ToString("yyyyMMdd_HHmmss") + ".xlsx";
 		}
 
 		// Title in row 0, drive and date in row 1, column header in row 3,
 		// size columns #,##0, rows from row 4, tree in visit order, filter only on the table.
-		public static XWorkbook MakeWorkbook(Ext.Result r)
+		public static XWorkbook MakeWorkbook(MftScanner.Result r)
 		{
 			XWorkbook wb = XWorkbook.New();
 			XSheet sh = wb.Sheets[0];
@@ -166,7 +166,7 @@ namespace FileAuthorityDesigner.Core
 			// The tree walk is sequential (preorder), so no parent map or per-node sort array is needed.
 			int row = 4; // first data row
 			var stack = new Stack<KeyValuePair<int, int>>(); // node, depth
-			stack.Push(new KeyValuePair<int, int>((int)Ext.VolumeRecordNumber, 0));
+			stack.Push(new KeyValuePair<int, int>((int)MftScanner.VolumeRecordNumber, 0));
 			while (stack.Count > 0)
 			{
 				KeyValuePair<int, int> e = stack.Pop();
@@ -174,7 +174,7 @@ namespace FileAuthorityDesigner.Core
 				// Column 0 holds the full path and column 1 the Total. ReadPrevious reads these
 				// two back as the key and the value. The root is written as "X:\", the key that
 				// PreviousInfo looks up.
-				sh.Cells[row, 0].Value = (frn == (int)Ext.VolumeRecordNumber) ? r.Drive + ":\\" : r.PathOf(frn);
+				sh.Cells[row, 0].Value = (frn == (int)MftScanner.VolumeRecordNumber) ? r.Drive + ":\\" : r.PathOf(frn);
 				sh.Cells[row, 1].Value = (double)r.Total[frn];
 				sh.Cells[row, 2].Value = (double)r.Files[frn];
 				sh.Cells[row, 3].Value = (double)r.Dirs[frn];
@@ -279,7 +279,7 @@ namespace FileAuthorityDesigner.Core
 	// Shared by both screens: root expanded at start, Expand/Collapse toggles one level.
 	internal sealed class DiskUsageTree
 	{
-		private readonly Ext.Result m_result;
+		private readonly MftScanner.Result m_result;
 		/// <summary>
 		/// Index i holds the node shown on display line i.
 		/// </summary>
@@ -290,15 +290,15 @@ namespace FileAuthorityDesigner.Core
 		private readonly Dictionary<int, int> m_depth = new Dictionary<int, int>();
 		private readonly HashSet<int> m_expanded = new HashSet<int>();
 
-		public DiskUsageTree(Ext.Result result)
+		public DiskUsageTree(MftScanner.Result result)
 		{
 			m_result = result;
-			m_rows.Add((int)Ext.VolumeRecordNumber);
-			m_depth[(int)Ext.VolumeRecordNumber] = 0;
+			m_rows.Add((int)MftScanner.VolumeRecordNumber);
+			m_depth[(int)MftScanner.VolumeRecordNumber] = 0;
 			Expand(0);
 		}
 
-		public Ext.Result Result
+		public MftScanner.Result Result
 		{
 			get { return m_result; }
 		}

@@ -9,7 +9,7 @@ using FileAuthorityDesigner.Lib;
 using FileAuthorityDesigner.Wpf.Services;
 
 using Messages = FileAuthorityDesigner.Lib.Messages;
-using ExacACE = FileAuthorityDesigner.Core.ExplorerView.Ace; // core explorer ACE
+using CoreAce = FileAuthorityDesigner.Core.ExplorerView.Ace; // core explorer ACE
 
 /// <summary>Display row of the explorer ACE view (read-only), built from the <c>AceRow</c> list
 /// through the core explorer ACEs (<see cref="Build"/>).</summary>
@@ -21,7 +21,7 @@ public sealed partial class ExplorerRowView
     {
         // Inherited rows are kept and carry their flag. Only pending removals and rows without
         // rights are left out.
-        List<ExacACE> aces = new List<ExacACE>();
+        List<CoreAce> aces = new List<CoreAce>();
         foreach(AceRow r in rows)
         {
             // 権限なし (no rights at all) rows are dropped
@@ -43,7 +43,7 @@ public sealed partial class ExplorerRowView
 
     /// <summary>Maps one row's fields to a core ACE; a folder's Applies-to index becomes inheritance /
     /// propagation flags, a file gets none.</summary>
-    public static ExacACE ToAce(string strAccount, int nTypeIndex, bool IsInherited,
+    public static CoreAce ToAce(string strAccount, int nTypeIndex, bool IsInherited,
         FileSystemRights rights, int nAppliesToIndex, bool IsNoPropagate, bool IsDirectory)
     {
         // A file keeps no inheritance and no propagation.
@@ -59,7 +59,7 @@ public sealed partial class ExplorerRowView
             if(IsNoPropagate && inheritance != InheritanceFlags.None) propagation |= PropagationFlags.NoPropagateInherit;
         }
 
-        return new ExacACE
+        return new CoreAce
         {
             Account = strAccount, IsDeny = nTypeIndex != 0, IsInherited = IsInherited,
             Rights = rights, Inheritance = inheritance, Propagation = propagation
