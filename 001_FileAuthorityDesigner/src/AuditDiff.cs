@@ -368,7 +368,7 @@ namespace FileAuthorityDesigner
             readme.Name = Messages.Message(10121);
             XSheet ledger = workbook.Worksheets.Add();
             ledger.Name = Messages.Message(10122);
-            int nLedgerLastRow = Convert.ToInt32(1000000);
+            int nLedgerLastRow = 1000000;
             // The sheet keeps one row for the header, so at most 999,999 changes are written. The
             // rest are counted in the summary but absent from the ledger, and IsTruncated is set.
             int nRows = Math.Min(changes.Count, nLedgerLastRow - 1);

@@ -536,7 +536,7 @@ namespace FileAuthorityDesigner
             }
 
             // Excel holds 1048576 rows; the report stops well below that.
-            int LIMIT_ROW = Convert.ToInt32( 1000000 );
+            int LIMIT_ROW = 1000000;
 
             // Data starts on the row below the header, so at most LIMIT_ROW - ROW_Header - 1 rows
             // fit. That is 1000000 - 4 - 1 = 999995, with the last one on zero-based row 999999,

@@ -468,7 +468,7 @@ namespace FileAuthorityDesigner.Core
             {
                 try
                 {
-                    var result = ExplorerSheet.Write(m_workbook, Convert.ToInt32(1000000));
+                    var result = ExplorerSheet.Write(m_workbook, 1000000);
                     if (result.IsTruncated && m_settings.CommandLine)
                     {
                         Console.WriteLine(result.Sheet.Name + ": " + Messages.Message(11172) + 1000000.ToString());
@@ -537,7 +537,7 @@ namespace FileAuthorityDesigner.Core
             {
                 AccountDepartment dic_acc = new AccountDepartment();
                 var result = ReverseLookupSheet.Write(m_param.xsInfo.listWorkSheet, m_param.dicReverseLookup,
-                    m_param.IscheckBoxOutputReverseLookupInherited, Convert.ToInt32(1000000), dic_acc.Get);
+                    m_param.IscheckBoxOutputReverseLookupInherited, 1000000, dic_acc.Get);
                 if (result.IsTruncated && m_settings.CommandLine)
                 {
                     Console.WriteLine(result.Sheet.Name + ": " + Messages.Message(10093) + result.RowMax.ToString());

@@ -35,7 +35,7 @@ namespace FileAuthorityDesigner.Core
 			// A null Children entry means no children and gives three spaces, the same width as
 			// the arrow signs.
 			string sign = r.Children[frn] == null ? "   " : (IsExpanded ? "▼ " : "▶ ");
-			string name = (frn == (int)MftScanner.VolumeRecordNumber) ? r.Drive + ":\\" : r.Name[frn];
+			string name = (frn == MftScanner.VolumeRecordNumber) ? r.Drive + ":\\" : r.Name[frn];
 			// Three spaces per depth level.
 			return new string(' ', nDepth * 3) + sign + name;
 		}
@@ -45,7 +45,7 @@ namespace FileAuthorityDesigner.Core
 		{
 			// The root is compared with its own used area, so its Ratio is 1 whenever that area is
 			// positive.
-			if (frn == (int)MftScanner.VolumeRecordNumber)
+			if (frn == MftScanner.VolumeRecordNumber)
 			{
 				return r.OnDisk[frn];
 			}
@@ -91,7 +91,7 @@ namespace FileAuthorityDesigner.Core
 		// Post-scan summary text.
 		public static string SummaryText(MftScanner.Result r, string strPreviousInfo, IFormatProvider format = null)
 		{
-			long FRN = (int)MftScanner.VolumeRecordNumber;
+			long FRN = MftScanner.VolumeRecordNumber;
 			string s = string.Format(Msg(10391),
 				r.Drive,
 				string.Format(Msg(10428), SizeText(r.OnDisk[FRN], format), SizeText(r.Total[FRN], format)),
@@ -112,7 +112,7 @@ namespace FileAuthorityDesigner.Core
 			// previous must be non-null. If the drive root is missing, before stays 0 and the
 			// whole total shows as the difference.
 			previous.TryGetValue((r.Drive + ":\\").ToLowerInvariant(), out before);
-			long d = r.Total[(int)MftScanner.VolumeRecordNumber] - before;
+			long d = r.Total[MftScanner.VolumeRecordNumber] - before;
 			return string.Format(Msg(10398),
 				Path.GetFileName(strFile),
 				scannedAt.HasValue ? SizeFormat.Date(scannedAt.Value, "yyyy/MM/dd HH:mm", "g", format) : "-",
@@ -174,7 +174,7 @@ namespace FileAuthorityDesigner.Core
 				// Column 0 holds the full path and column 1 the Total. ReadPrevious reads these
 				// two back as the key and the value. The root is written as "X:\", the key that
 				// PreviousInfo looks up.
-				sh.Cells[row, 0].Value = (frn == (int)MftScanner.VolumeRecordNumber) ? r.Drive + ":\\" : r.PathOf(frn);
+				sh.Cells[row, 0].Value = (frn == MftScanner.VolumeRecordNumber) ? r.Drive + ":\\" : r.PathOf(frn);
 				sh.Cells[row, 1].Value = (double)r.Total[frn];
 				sh.Cells[row, 2].Value = (double)r.Files[frn];
 				sh.Cells[row, 3].Value = (double)r.Dirs[frn];

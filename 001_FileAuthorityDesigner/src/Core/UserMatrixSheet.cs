@@ -285,7 +285,7 @@ namespace FileAuthorityDesigner.Core
                 if (m_param.htUserSids.Count >= MAX_COL_ACCOUNT)
                 {
                     bMax = true;
-                    nCol = 10000 + 8;
+                    nCol = MAX_COL_ACCOUNT + 8;
                 }
                 else
                 {
